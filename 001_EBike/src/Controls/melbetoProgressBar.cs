@@ -1,0 +1,11 @@
+using Xamarin.Forms;
+
+namespace EBike.Controls
+{
+    public class melbetoProgressBar : ProgressBar
+    {  
+        public melbetoProgressBar()
+        {
+        }
+    }
+}

@@ -1,0 +1,44 @@
+using System;
+using System.Globalization;
+using Xamarin.Forms;
+
+namespace EBike.Converter
+{
+    public class LevelToObjectConverter<T> : IValueConverter
+    {
+        public T TrueObject { get; set; }
+        public T FalseObject { get; set; }
+
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+
+            try
+            {
+                int StatusMotor = int.Parse(value.ToString());
+                int param = int.Parse(parameter.ToString());
+
+                if (StatusMotor == 0)
+                {
+                    return FalseObject;
+                }
+                else
+                {
+                    if (StatusMotor >= param)
+                    {
+                        return TrueObject;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return FalseObject;
+        }
+
+        public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}

@@ -1,0 +1,47 @@
+using EBike.Controls;
+using EBike.Core.Models;
+using EBike.ViewModels;
+using System;
+using System.ComponentModel;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace EBike.Pages
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class ScanPage : BasePage
+    {
+        public ScanPage()
+        {
+            try
+            {
+                BindingContext = Mvvmicro.Container.Default.Get<ScanViewModel>();
+                InitializeComponent();
+
+                NavigationPage.SetHasBackButton(this, false);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        async void Handle_ItemTapped(object sender, ItemTappedEventArgs e)
+        {
+            var vm = BindingContext as ScanViewModel;
+            if (vm != null && vm.SelectedDevice != null)
+            {
+                var page = new AddDevicePage(vm.SelectedDevice);
+                await Navigation.PushAsync(page);
+            }
+        }
+
+        async void Back_Tapped(object sender, System.EventArgs e)
+        {
+            var vm = BindingContext as ScanViewModel;
+            if (vm != null)
+            {
+                await vm.BackButtonPressed();
+            }
+        }
+    }
+}
