@@ -1,5 +1,3 @@
-using EBike.Effects;
-using EBike.Engine;
 using EBike.ViewModels;
 using System;
 using System.ComponentModel;
@@ -18,7 +16,7 @@ namespace EBike.Pages
         {
             try
             {
-                BindingContext = Container.Default.Get<HistoryViewModel>();
+                BindingContext = Mvvmicro.Container.Default.Get<HistoryViewModel>();
                 InitializeComponent();
                 NavigationPage.SetHasBackButton(this, false);
             }

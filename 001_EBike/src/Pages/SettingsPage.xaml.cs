@@ -6,6 +6,8 @@ using EBike.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Mvvmicro;
+using EBike.Controls;
+using EBike.Singletons;
 
 namespace EBike.Pages
 {
@@ -22,6 +24,10 @@ namespace EBike.Pages
 			{
 				BindingContext = Container.Default.Get<SettingsViewModel>();
 				InitializeComponent();
+				List.ItemsSource = Settings.AllSettings().Take(Settings.AllSettings().Count - 3).ToList();
+				myCarousel.ItemsSource = new CarouselPageTemplateList {
+					new DataTemplate(() => new SettingsTemplate { root = this, parentValues = new object[] { this } }.LoadDataTemplate()),
+					new DataTemplate(() => Resources["BikeTab"]), new DataTemplate(LoadDataTemplate), new DataTemplate(() => Resources["DebugTab"]) };
 				NavigationPage.SetHasBackButton(this,false);
 				myCarousel.Position = 0;
 				myCarousel.PositionSelected += PositionSelected;
@@ -277,8 +283,8 @@ namespace EBike.Pages
 		{
 			var LL = new List<string>();
 			var svm = (this.BindingContext as SettingsViewModel);
-			LL.Add(Resources.AssistName_Speed);
-			LL.Add(Resources.AssistName_ECO);
+			LL.Add(EBike.Resources.AssistName_Speed);
+			LL.Add(EBike.Resources.AssistName_ECO);
 			// if device support setdistance than add to selection
 			if ((svm.RemainingBatteryCapacity != 65535) && (svm.RemainingBatteryCapacity != 0))
 			{
@@ -286,25 +292,25 @@ namespace EBike.Pages
 				{
 					if (svm.ShowSetDistance == true)
 					{
-						LL.Add(Resources.AssistName_Setdistance);
+						LL.Add(EBike.Resources.AssistName_Setdistance);
 					}
 				}
 				else {
-					LL.Add(Resources.AssistName_Setdistance);
+					LL.Add(EBike.Resources.AssistName_Setdistance);
 				}
 			}
-			string action = await DisplayActionSheet(Resources.SelectDrivingMode, "Cancel", null, LL.ToArray());
+			string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, "Cancel", null, LL.ToArray());
 			if (action != null)
 			{
-				if (action.Equals(Resources.AssistName_Speed))
+				if (action.Equals(EBike.Resources.AssistName_Speed))
 				{
 					svm.iBikeMode = 0;
 				}
-				if (action.Equals(Resources.AssistName_ECO))
+				if (action.Equals(EBike.Resources.AssistName_ECO))
 				{
 					svm.iBikeMode = 1;
 				}
-				if (action.Equals(Resources.AssistName_Setdistance))
+				if (action.Equals(EBike.Resources.AssistName_Setdistance))
 				{
 					svm.iBikeMode = 2;
 				}
@@ -314,29 +320,29 @@ namespace EBike.Pages
 		{
 			var LL = new List<string>();
 			var svm = (this.BindingContext as SettingsViewModel);
-			LL.Add(Resources.AssistName_Normal);
+			LL.Add(EBike.Resources.AssistName_Normal);
 			if (svm.IsTorgue == true)
 			{
-				LL.Add(Resources.AssistName_Torque);
+				LL.Add(EBike.Resources.AssistName_Torque);
 			}
 
 			if ((svm.RemainingBatteryCapacity != 65535) && (svm.RemainingBatteryCapacity != 0))
 			{
-						LL.Add(Resources.AssistName_Setdistance);
+						LL.Add(EBike.Resources.AssistName_Setdistance);
 			}
 
-			string action = await DisplayActionSheet(Resources.SelectDrivingMode, Resources.Button_cancel, null, LL.ToArray());
+			string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, EBike.Resources.Button_cancel, null, LL.ToArray());
 			if (action != null)
 			{
-				if (action.Equals(Resources.AssistName_Normal))
+				if (action.Equals(EBike.Resources.AssistName_Normal))
 				{
 					svm.iiBikeMode = 0;
 				}
-				if (action.Equals(Resources.AssistName_Torque))
+				if (action.Equals(EBike.Resources.AssistName_Torque))
 				{
 					svm.iiBikeMode = 1;
 				}
-				if (action.Equals(Resources.AssistName_Setdistance))
+				if (action.Equals(EBike.Resources.AssistName_Setdistance))
 				{
 					svm.iiBikeMode = 2;
 				}
@@ -358,41 +364,41 @@ namespace EBike.Pages
 		{
 			var LL = new List<string>();
 			var svm = (this.BindingContext as SettingsViewModel);
-			LL.Add(Resources.ResetTrip_item1);
-			LL.Add(Resources.ResetTrip_item2);
-			LL.Add(Resources.ResetTrip_item3);
-			LL.Add(Resources.ResetTrip_item4);
-			LL.Add(Resources.ResetTrip_item5);
-			LL.Add(Resources.ResetTrip_item6);
-			LL.Add(Resources.ResetTrip_item7);
-			string action = await DisplayActionSheet(Resources.ResetTrip_title, "Cancel", null, LL.ToArray());
+			LL.Add(EBike.Resources.ResetTrip_item1);
+			LL.Add(EBike.Resources.ResetTrip_item2);
+			LL.Add(EBike.Resources.ResetTrip_item3);
+			LL.Add(EBike.Resources.ResetTrip_item4);
+			LL.Add(EBike.Resources.ResetTrip_item5);
+			LL.Add(EBike.Resources.ResetTrip_item6);
+			LL.Add(EBike.Resources.ResetTrip_item7);
+			string action = await DisplayActionSheet(EBike.Resources.ResetTrip_title, "Cancel", null, LL.ToArray());
 			if (action != null)
 			{
-				if (action.Equals(Resources.ResetTrip_item1))
+				if (action.Equals(EBike.Resources.ResetTrip_item1))
 				{
 					svm.ResetTime = -1;
 				}
-				if (action.Equals(Resources.ResetTrip_item2))
+				if (action.Equals(EBike.Resources.ResetTrip_item2))
 				{
 					svm.ResetTime = 5;
 				}
-				if (action.Equals(Resources.ResetTrip_item3))
+				if (action.Equals(EBike.Resources.ResetTrip_item3))
 				{
 					svm.ResetTime = 30;
 				}
-				if (action.Equals(Resources.ResetTrip_item4))
+				if (action.Equals(EBike.Resources.ResetTrip_item4))
 				{
 					svm.ResetTime = 60;
 				}
-				if (action.Equals(Resources.ResetTrip_item5))
+				if (action.Equals(EBike.Resources.ResetTrip_item5))
 				{
 					svm.ResetTime = 120;
 				}
-				if (action.Equals(Resources.ResetTrip_item6))
+				if (action.Equals(EBike.Resources.ResetTrip_item6))
 				{
 					svm.ResetTime = 240;
 				}
-				if (action.Equals(Resources.ResetTrip_item7))
+				if (action.Equals(EBike.Resources.ResetTrip_item7))
 				{
 					svm.ResetTime = 60 * 24 * 30;
 				}

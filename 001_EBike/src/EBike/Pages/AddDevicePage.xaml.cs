@@ -4,8 +4,6 @@ using Mvvmicro;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using DeviceInfo = Xamarin.Essentials.DeviceInfo;
-using EBike.Common;
-using EBike.Models;
 
 namespace EBike.Pages
 {

@@ -1,23 +1,111 @@
 using System;
 using System.Linq;
+using System.Threading.Tasks;
 using Acr.UserDialogs;
-using EBike.Utilities;
 using EBike.ViewModels;
 using Plugin.Permissions;
 using Plugin.Permissions.Abstractions;
 using Plugin.Vibrate;
-using TTGSnackBar;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.GoogleMaps;
 using Xamarin.Forms.Xaml;
 using Plugin.Settings;
-using ProgressRingControl.Forms.Plugin;
 
 namespace EBike.Pages
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class MapPage : BasePage
     {
+        Position PreviousPosition;
+        double ZoomLevel = 16.0;
+        bool isTracking;
+
+        public MapPage()
+        {
+            try
+            {
+                BindingContext = Mvvmicro.Container.Default.Get<MapViewModel>();
+                InitializeComponent();
+                NavigationPage.SetHasBackButton(this, false);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        protected override async void OnAppearing()
+        {
+            base.OnAppearing();
+            var vm = BindingContext as MapViewModel;
+            if (vm.HomePosition.Latitude != 0 || vm.HomePosition.Longitude != 0)
+                MyMap.Pins.Add(new Pin { Label = EBike.Resources.Map_SetHomePoint, Position = vm.HomePosition });
+            vm.ShowGetPosition();
+            await UpdatePosition();
+            vm.HideGetPosition();
+            isTracking = true;
+            Device.StartTimer(TimeSpan.FromSeconds(1), () =>
+            {
+                UpdatePosition();
+                return isTracking;
+            });
+        }
+
+        protected override void OnDisappearing()
+        {
+            isTracking = false;
+            base.OnDisappearing();
+        }
+
+        async Task UpdatePosition()
+        {
+            var location = await Geolocation.GetLocationAsync();
+            if (location == null)
+                return;
+            var position = new Position(location.Latitude, location.Longitude);
+            if (MyMap.Polylines.Count == 0)
+                MyMap.Polylines.Add(new Polyline());
+            MyMap.Polylines[0].Positions.Add(position);
+            CenterLocation(position);
+            BikeMoved(position);
+        }
+
+        bool AreWeMoved(Position from, Position to)
+        {
+            return Math.Abs(from.Latitude - to.Latitude) > 0.00001 || Math.Abs(from.Longitude - to.Longitude) > 0.00001;
+        }
+
+        double CalcBearing(Position from, Position to)
+        {
+            var lat1 = from.Latitude * Math.PI / 180;
+            var lat2 = to.Latitude * Math.PI / 180;
+            var dLon = (to.Longitude - from.Longitude) * Math.PI / 180;
+            var y = Math.Sin(dLon) * Math.Cos(lat2);
+            var x = Math.Cos(lat1) * Math.Sin(lat2) - Math.Sin(lat1) * Math.Cos(lat2) * Math.Cos(dLon);
+            return (Math.Atan2(y, x) * 180 / Math.PI + 360) % 360;
+        }
+
+        void SetHome_Clicked(object sender, EventArgs e)
+        {
+            HomeButtons.IsVisible = true;
+        }
+
+        void AddHome_Clicked(object sender, EventArgs e)
+        {
+            var vm = BindingContext as MapViewModel;
+            vm.HomePosition = PreviousPosition;
+            vm.SaveSettings();
+            MyMap.Pins.Clear();
+            MyMap.Pins.Add(new Pin { Label = EBike.Resources.Map_SetHomePoint, Position = PreviousPosition });
+            vm.ShowMessageAddedHomePosition();
+            HomeButtons.IsVisible = false;
+        }
+
+        void CancelHome_Clicked(object sender, EventArgs e)
+        {
+            HomeButtons.IsVisible = false;
+        }
+
         async void CenterLocation(Position position)
         {
             try

@@ -1,5 +1,4 @@
 using EBike.Controls;
-using EBike.Core.Models;
 using EBike.ViewModels;
 using System;
 using System.ComponentModel;

@@ -90,8 +90,8 @@ namespace EBike.ViewModels
             }
             else
             {
-                PreviewTripTime = BikeSettings.TripTime;
-                CurrentTripTime = BikeSettings.TripTime;
+                PreviewTripTime = (long)BikeSettings.TripTime;
+                CurrentTripTime = (long)BikeSettings.TripTime;
             }
 
             devicettings.LastID = selecteddevicerec.ID;
@@ -1126,7 +1126,7 @@ namespace EBike.ViewModels
 
 		public void DisplayStatus()
 		{
-			byte ButtonStatus = BikeServices.serviceBtoMModel.DisplayStatus;
+			byte ButtonStatus = (byte)BikeServices.serviceBtoMModel.DisplayStatus;
 
 			IsLampOn = (LigthStatus != 0);
 			IsLampAuto = BikeSettings.AutoLight;
@@ -1140,7 +1140,7 @@ namespace EBike.ViewModels
 		}
 		public void ControllerStatus()
 		{
-			byte Status = BikeServices.serviceBtoMModel.ControllerStatus;
+			byte Status = (byte)BikeServices.serviceBtoMModel.ControllerStatus;
 
 			int x = BikeServices.serviceBtoMModel.ErrorCode;
 

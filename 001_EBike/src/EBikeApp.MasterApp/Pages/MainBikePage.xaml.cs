@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using EBike.Helpers;
 using EBike.ViewModels;
-using EBike.Views;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -264,63 +263,63 @@ namespace EBike.Pages
                                 List<string> option = new List<string>();
                                 if (!vm.IsSpeedOrEco)
                                 {
-                                    option.Add(Resources.AssistName_Normal);
+                                    option.Add(EBike.Resources.AssistName_Normal);
                                     if (vm.IsTorgue)
                                     {
-                                        option.Add(Resources.AssistName_Torque);
+                                        option.Add(EBike.Resources.AssistName_Torque);
                                     }
                                 }
                                 else
                                 {
-                                    option.Add(Resources.AssistName_Speed);
-                                    option.Add(Resources.AssistName_ECO);
+                                    option.Add(EBike.Resources.AssistName_Speed);
+                                    option.Add(EBike.Resources.AssistName_ECO);
                                 }
 
                                 if (vm.ShowSetDistance)
                                 {
-                                    option.Add(Resources.AssistName_Setdistance);
+                                    option.Add(EBike.Resources.AssistName_Setdistance);
                                 }
 
 
                                 Device.BeginInvokeOnMainThread((async () =>
                                 {
-                                    string action = await DisplayActionSheet(Resources.SelectDrivingMode, "Cancel", null, option.ToArray());
+                                    string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, "Cancel", null, option.ToArray());
 
                                     if (action != null)
                                     {
-                                        if (action.Equals(Resources.AssistName_Normal))
+                                        if (action.Equals(EBike.Resources.AssistName_Normal))
                                         {
                                             if (!vm.IsSpeedOrEco) //normal
                                             {
                                                 vm.iBikeMode = (int)BikeMode.Normal;
                                             }
-                                            vm.GlobalAssitName = Resources.AssistName_Normal;
+                                            vm.GlobalAssitName = EBike.Resources.AssistName_Normal;
                                         }
-                                        if (action.Equals(Resources.AssistName_Torque))
+                                        if (action.Equals(EBike.Resources.AssistName_Torque))
                                         {
                                             if (!vm.IsSpeedOrEco) //torque
                                             {
                                                 vm.iBikeMode = (int)BikeMode.Torque;
                                             }
-                                            vm.GlobalAssitName = Resources.AssistName_Torque;
+                                            vm.GlobalAssitName = EBike.Resources.AssistName_Torque;
                                         }
-                                        if (action.Equals(Resources.AssistName_Speed))
+                                        if (action.Equals(EBike.Resources.AssistName_Speed))
                                         {
                                             if (vm.IsSpeedOrEco) //speed
                                             {
                                                 vm.iBikeMode = (int)BikeMode.Speed;
                                             }
-                                            vm.GlobalAssitName = Resources.AssistName_Speed;
+                                            vm.GlobalAssitName = EBike.Resources.AssistName_Speed;
                                         }
-                                        if (action.Equals(Resources.AssistName_ECO))
+                                        if (action.Equals(EBike.Resources.AssistName_ECO))
                                         {
                                             if (vm.IsSpeedOrEco) //Eco
                                             {
                                                 vm.iBikeMode = (int)BikeMode.Eco;
                                             }
-                                            vm.GlobalAssitName = Resources.AssistName_ECO;
+                                            vm.GlobalAssitName = EBike.Resources.AssistName_ECO;
                                         }
-                                        if (action.Equals(Resources.AssistName_Setdistance))
+                                        if (action.Equals(EBike.Resources.AssistName_Setdistance))
                                         {
                                             if (!vm.IsSpeedOrEco) //distance
                                             {
@@ -330,7 +329,7 @@ namespace EBike.Pages
                                             {
                                                 vm.iBikeMode = (int)BikeMode.Distance;
                                             }
-                                            vm.GlobalAssitName = Resources.AssistName_Setdistance;
+                                            vm.GlobalAssitName = EBike.Resources.AssistName_Setdistance;
                                         }
                                     }
 
@@ -365,8 +364,8 @@ namespace EBike.Pages
                 {
                     List<string> option = new List<string>();
 
-                    option.Add(Resources.AssistName_Speed);
-                    option.Add(Resources.AssistName_ECO);
+                    option.Add(EBike.Resources.AssistName_Speed);
+                    option.Add(EBike.Resources.AssistName_ECO);
                     var svm = BindingContext as SettingsViewModel;
                     if (svm == null || (svm.RemainingBatteryCapacity != 65535 && svm.RemainingBatteryCapacity != 0))
                     {
@@ -374,27 +373,27 @@ namespace EBike.Pages
                         {
                             if (svm.ShowSetDistance)
                             {
-                                option.Add(Resources.AssistName_Setdistance);
+                                option.Add(EBike.Resources.AssistName_Setdistance);
                             }
                         }
                         else
                         {
-                            option.Add(Resources.AssistName_Setdistance);
+                            option.Add(EBike.Resources.AssistName_Setdistance);
                         }
                     }
-                    string action = await DisplayActionSheet(Resources.SelectDrivingMode, "Cancel", null, option.ToArray());
+                    string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, "Cancel", null, option.ToArray());
 
                     if (svm != null && action != null)
                     {
-                        if (action == Resources.AssistName_Speed)
+                        if (action == EBike.Resources.AssistName_Speed)
                         {
                             svm.iBikeMode = (int)BikeMode.Speed;
                         }
-                        if (action.Equals(Resources.AssistName_ECO))
+                        if (action.Equals(EBike.Resources.AssistName_ECO))
                         {
                             svm.iBikeMode = (int)BikeMode.Eco;
                         }
-                        if (action.Equals(Resources.AssistName_Setdistance))
+                        if (action.Equals(EBike.Resources.AssistName_Setdistance))
                         {
                             svm.iBikeMode = (int)BikeMode.Distance;
                         }
@@ -451,7 +450,7 @@ namespace EBike.Pages
             {
                 vm.iBikeMode = (int)BikeMode.Normal;
             }
-            vm.GlobalAssitName = Resources.AssistName_Normal;
+            vm.GlobalAssitName = EBike.Resources.AssistName_Normal;
             SelectMode_Clicked(null, null);
         }
         private void Speed_Tapped(object sender, EventArgs e)
@@ -461,7 +460,7 @@ namespace EBike.Pages
             {
                 vm.iBikeMode = (int)BikeMode.Speed;
             }
-            vm.GlobalAssitName = Resources.AssistName_Speed;
+            vm.GlobalAssitName = EBike.Resources.AssistName_Speed;
             SelectMode_Clicked(null, null);
         }
         private void Eco_Tapped(object sender, EventArgs e)
@@ -472,7 +471,7 @@ namespace EBike.Pages
                 vm.iBikeMode = (int)BikeMode.Eco;
             }
 
-            vm.GlobalAssitName = Resources.AssistName_ECO;
+            vm.GlobalAssitName = EBike.Resources.AssistName_ECO;
             SelectMode_Clicked(null, null);
 
         }
@@ -483,7 +482,7 @@ namespace EBike.Pages
             {
                 vm.iBikeMode = (int)BikeMode.Torque;
             }
-            vm.GlobalAssitName = Resources.AssistName_Torque;
+            vm.GlobalAssitName = EBike.Resources.AssistName_Torque;
             SelectMode_Clicked(null, null);
         }
         private void SetDistance_Tapped(object sender, EventArgs e)
@@ -497,7 +496,7 @@ namespace EBike.Pages
             {
                 vm.iBikeMode = (int)BikeMode.Distance;
             }
-            vm.GlobalAssitName = Resources.AssistName_Setdistance;
+            vm.GlobalAssitName = EBike.Resources.AssistName_Setdistance;
             SelectMode_Clicked(null, null);
         }
 

@@ -9,3 +9,21 @@ namespace EBike.Services
         public float Value { get; set; }
     }
 }
+
+namespace EBike.Services
+{
+    // Screen brightness of the phone (0..255) and its automatic mode
+    public interface IBrightnessScreen
+    {
+        int Brightness { get; set; }
+        bool IsAuto { get; set; }
+    }
+
+    // Ambient light sensor, in lux
+    public interface ILightSensor
+    {
+        event EventHandler<SensorValueChangedEventArgs> SensorValueChanged;
+        void Start();
+        void Stop();
+    }
+}

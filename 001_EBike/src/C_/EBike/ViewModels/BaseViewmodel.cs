@@ -663,7 +663,7 @@ namespace EBike.ViewModels
                     IsDeterministic = false,
                     OnCancel = onCancel
                 };
-                using (var progress = Dialogs.Progress(config))
+                using (progress = Dialogs.Progress(config))
                 {
                     progress.Show();
 

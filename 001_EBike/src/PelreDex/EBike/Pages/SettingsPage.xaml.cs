@@ -17,31 +17,31 @@ namespace EBike.Pages {
 				BackgroundColor = (Color) Resources ["BaseBackGroundColor" ],
 				Content = new Grid {
 					RowDefinitions = {
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("5") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("*") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("2.5*") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("2*") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0.75*") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0.75*") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0.75*") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
-						new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("10") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("5") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("*") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2.5*") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2*") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0.75*") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0.75*") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0.75*") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2") },
+						new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("10") },
 					},
 					ColumnDefinitions = {
-						new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("0.1*") },
-						new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("4*") },
-						new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("*") },
-						new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("*") },
-						new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("0.1*") },
+						new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0.1*") },
+						new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("4*") },
+						new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("*") },
+						new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("*") },
+						new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0.1*") },
 					},
 					Children = {
 						{ new Label {
-							Text = Resources_i18n.Resources.Service_string1,
+							Text = EBike.Resources.Service_string1,
 							Style = (Style) Resources ["BaselabelStyleSmall"],
 							VerticalOptions = LayoutOptions.Center
 						}, 1, 1 },
@@ -59,23 +59,23 @@ namespace EBike.Pages {
 						{ new Grid {
 							VerticalOptions = LayoutOptions.Start,
 							RowDefinitions = {
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("Auto") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("Auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
 							},
 							ColumnDefinitions = {
-								new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("4*") },
-								new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("2*") },
+								new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("4*") },
+								new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2*") },
 							},
 							Children = {
 
 								{ new Label {
-									Text = Resources_i18n.Resources.Service_string2,
+									Text = EBike.Resources.Service_string2,
 									Style = (Style) Resources ["BaselabelStyleThinSmall"],
 									VerticalOptions = LayoutOptions.Center
 								}, 0, 2, 0, 1 },
@@ -84,7 +84,7 @@ namespace EBike.Pages {
 									VerticalOptions = LayoutOptions.Center
 								}, Label.TextProperty, "ControllerStatus"), 1, 0 },
 								{ new Label {
-									Text = Resources_i18n.Resources.Service_string3,
+									Text = EBike.Resources.Service_string3,
 									Style = (Style) Resources ["BaselabelStyleThinSmall"],
 									VerticalOptions = LayoutOptions.Center
 								}, 0, 3 },
@@ -104,7 +104,7 @@ namespace EBike.Pages {
 									TextColor=Color.Red
 								}, Label.TextProperty, "ControllerStatusText"), 1, 4 },
 								{ new Label {
-									Text = Resources_i18n.Resources.Service_string4,
+									Text = EBike.Resources.Service_string4,
 									Style = (Style) Resources ["BaselabelStyleThinSmall"],
 									VerticalOptions = LayoutOptions.Center
 								}, 0, 5 },
@@ -124,7 +124,7 @@ namespace EBike.Pages {
 									TextColor=Color.Red
 								}, Label.TextProperty, "DisplayStatusText"), 1, 6 },
 								{ new Label {
-									Text = Resources_i18n.Resources.Service_string5,
+									Text = EBike.Resources.Service_string5,
 									Style = (Style) Resources ["BaselabelStyleThinSmall"],
 									VerticalOptions = LayoutOptions.Center
 								}, 0, 7 },
@@ -139,20 +139,20 @@ namespace EBike.Pages {
 						{ new Grid {
 							VerticalOptions = LayoutOptions.Start,
 							RowDefinitions = {
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("Auto") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
-								new RowDefinition { Height = new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("Auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("0") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
+								new RowDefinition { Height = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("auto") },
 							},
 							ColumnDefinitions = {
-								new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("4*") },
-								new ColumnDefinition { Width = new GridLengthTypeConverter ().ConvertFromInvariantString ("2*") },
+								new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("4*") },
+								new ColumnDefinition { Width = (GridLength) new GridLengthTypeConverter ().ConvertFromInvariantString ("2*") },
 							},
 							Children = {
 								{ new Label {
-									Text = Resources_i18n.Resources.Service_string6,
+									Text = EBike.Resources.Service_string6,
 									Style = (Style) Resources ["BaselabelStyleThinSmall"],
 									VerticalOptions = LayoutOptions.Center
 								}, 0, 2, 0, 1 },
@@ -161,7 +161,7 @@ namespace EBike.Pages {
 									VerticalOptions = LayoutOptions.Center
 								}, Label.TextProperty, "DisplayStatus"), 1, 0 },
 								{ new Label {
-									Text = Resources_i18n.Resources.Service_string8,
+									Text = EBike.Resources.Service_string8,
 									Style = (Style) Resources ["BaselabelStyleThinSmall"],
 									VerticalOptions = LayoutOptions.Center
 								}, 0, 4 },
@@ -170,7 +170,7 @@ namespace EBike.Pages {
 									VerticalOptions = LayoutOptions.Center
 								}, Label.TextProperty, "WalkAssist"), 1, 4 },
 								{ new Label {
-									Text = Resources_i18n.Resources.Service_string9,
+									Text = EBike.Resources.Service_string9,
 									Style = (Style) Resources ["BaselabelStyleThinSmall"],
 									VerticalOptions = LayoutOptions.Center
 								}, 0, 5 },
@@ -182,7 +182,7 @@ namespace EBike.Pages {
 						}, 1, 4, 5, 6 },
 
 						{ new Label {
-							Text = Resources_i18n.Resources.Service_string10,
+							Text = EBike.Resources.Service_string10,
 							Style = (Style) Resources ["BaselabelStyleThinSmall"],
 							VerticalOptions = LayoutOptions.Center
 						}, 1, 7 },
@@ -191,7 +191,7 @@ namespace EBike.Pages {
 							VerticalOptions = LayoutOptions.Center
 						}, Label.TextProperty, "FirmwareVersion"), 2, 4, 7, 8 },
 						{ new Label {
-							Text = Resources_i18n.Resources.Service_string11,
+							Text = EBike.Resources.Service_string11,
 							Style = (Style) Resources ["BaselabelStyleThinSmall"],
 							VerticalOptions = LayoutOptions.Center
 						}, 1, 9 },
@@ -222,7 +222,7 @@ namespace EBike.Pages {
 												Data = (Geometry) Resources ["ArrayPath"]
 												},
 											new Label {
-														Text = Resources_i18n.Resources.Service_bt_log,
+														Text = EBike.Resources.Service_bt_log,
 														Style = (Style) Resources ["LabelStyleLigthSmall"],
 														VerticalOptions = LayoutOptions.Center,
 														HorizontalOptions = LayoutOptions.Start

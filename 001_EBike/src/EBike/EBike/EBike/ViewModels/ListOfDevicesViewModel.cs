@@ -218,9 +218,15 @@ namespace EBike.ViewModels
     /// </summary>
     public async void ScanForDevices()
     {
+      if (await CheckBLEPermissions())
+      {
+        CommandScan();
+      }
     }
     public void CancelOfScan()
     {
+      IsRefreshing = false;
+      RaiseProperty(nameof(IsRefreshing));
     }
     /// <summary>
     /// Warning about disabled Bluetooth with the required restart

@@ -4,7 +4,6 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using EBike.Services;
 using EBike.Controls;
-using EBike.Core;
 using Xamarin.Essentials;
 using Plugin.Settings;
 
@@ -14,6 +13,9 @@ namespace EBike.Pages
     {
         private sealed partial class SettingsTemplate
         {
+            internal SettingsPage root;
+            internal object[] parentValues;
+
             internal object LoadDataTemplate()
             {
                 var pageGrid = new Grid

@@ -1,0 +1,9 @@
+namespace EBike.Controls
+{
+    // The phone's location switch
+    public interface IGpsDependencyService
+    {
+        bool IsGpsEnable();
+        void OpenSettings();
+    }
+}

@@ -1,0 +1,28 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using EBike.Model;
+using EBike.ViewModels;
+
+namespace EBike.Singletons
+{
+    // The bike's BtoM characteristics as parameters (Settings.json), each with the bike's current bytes
+    public static class Settings
+    {
+        public static List<ServiceJson> AllSettings()
+        {
+            using (var stream = typeof(Settings).Assembly.GetManifestResourceStream("EBike.Singletons.Settings.json"))
+            using (var reader = new StreamReader(stream))
+            {
+                var list = ServiceJson.FromJson(reader.ReadToEnd()).ToList();
+                foreach (var item in list)
+                {
+                    var characteristic = BaseViewModel.BikeServices?.serviceBtoMModel.listBtoM.FirstOrDefault(c => c.UUID == Guid.Parse(item.Uuid));
+                    item.bValue = characteristic?.Value ?? new byte[0];
+                }
+                return list;
+            }
+        }
+    }
+}

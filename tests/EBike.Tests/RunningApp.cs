@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using EBike.Droid;
+using EBike.Model;
+using Plugin.Settings;
+using Xamarin.Forms;
+using Xunit;
+
+namespace EBike.Tests
+{
+    // The app started as Android starts it, with a settings folder and a bikes file of the test's own
+    public sealed class RunningApp
+    {
+        public const string BikeName = "CYBENIA E-Bike";
+        public static readonly Guid BikeId = Guid.Parse("6f1c2a3e-5b4d-4c8a-9e21-3d7f0a1b2c01");
+
+        public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ebike-test-" + Guid.NewGuid().ToString("N"));
+
+        public RunningApp(bool bikeOn = true, bool saved = true, string answers = "")
+        {
+            Directory.CreateDirectory(Folder);
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
+            var bikes = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "bikes.json"));
+            File.WriteAllText(Path.Combine(Folder, "bikes.json"), bikeOn ? bikes : bikes.Replace("\"on\": true", "\"on\": false"));
+            Environment.SetEnvironmentVariable("EBIKE_BIKES", Path.Combine(Folder, "bikes.json"));
+            Console.SetIn(new StringReader(answers));
+            if (saved)
+                new DeviceSettings(CrossSettings.Current).AddRecord(new DeviceRecord(BikeName, BikeId, "AA:BB:CC:DD:EE:01"));
+            var activity = new MainActivity();
+            Device.InvokeOnMainThreadAsync(() => activity.PerformCreate(null)).Wait();
+        }
+
+        public static Page Page => Screen.Current;
+
+        public static string Text => Screen.Render();
+
+        public static DeviceSettings Store => new DeviceSettings(CrossSettings.Current);
+
+        public static void Until(Func<bool> condition, string what, int milliseconds = 15000)
+        {
+            var watch = Stopwatch.StartNew();
+            while (!condition())
+            {
+                if (watch.ElapsedMilliseconds > milliseconds)
+                    Assert.Fail($"timed out waiting for {what}; the screen shows:\n{Text}");
+                Thread.Sleep(50);
+            }
+        }
+
+        public static void UntilShown<TPage>() where TPage : Page => Until(() => Page is TPage, typeof(TPage).Name);
+
+        public static IEnumerable<Element> All(Element root) => new[] { root }.Concat(root.LogicalChildren.SelectMany(All));
+
+        public static T Find<T>(Func<T, bool> match) where T : Element => All(Page).OfType<T>().First(match);
+
+        public static Button Button(string text) => Find<Button>(b => b.Text == text && b.IsVisible);
+
+        public static void Tap(View view)
+        {
+            foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+                tap.SendTapped(view);
+        }
+    }
+}
