@@ -18,23 +18,43 @@ namespace EBike.Tests
         public const string BikeName = "CYBENIA E-Bike";
         public static readonly Guid BikeId = Guid.Parse("6f1c2a3e-5b4d-4c8a-9e21-3d7f0a1b2c01");
 
+        static readonly StringWriter output = new StringWriter();
+
         public string Folder { get; } = Path.Combine(Path.GetTempPath(), "ebike-test-" + Guid.NewGuid().ToString("N"));
 
-        public RunningApp(bool bikeOn = true, bool saved = true, string answers = "")
+        public RunningApp(bool bikeOn = true, bool saved = true, string answers = "", Action<DeviceSettings> prepare = null)
         {
+            // the app a test before left running goes away, as when Android destroys its activity
+            var previous = Screen.Current;
+            if (previous != null)
+                Device.InvokeOnMainThreadAsync(() => previous.SendDisappearing()).Wait();
             Directory.CreateDirectory(Folder);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Folder, "data"));
             var bikes = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "bikes.json"));
             File.WriteAllText(Path.Combine(Folder, "bikes.json"), bikeOn ? bikes : bikes.Replace("\"on\": true", "\"on\": false"));
             Environment.SetEnvironmentVariable("EBIKE_BIKES", Path.Combine(Folder, "bikes.json"));
             Console.SetIn(new StringReader(answers));
+            lock (output)
+                output.GetStringBuilder().Clear();
+            Console.SetOut(TextWriter.Synchronized(output));
             if (saved)
-                new DeviceSettings(CrossSettings.Current).AddRecord(new DeviceRecord(BikeName, BikeId, "AA:BB:CC:DD:EE:01"));
+                Store.AddRecord(new DeviceRecord(BikeName, BikeId, "AA:BB:CC:DD:EE:01"));
+            prepare?.Invoke(Store);
             var activity = new MainActivity();
             Device.InvokeOnMainThreadAsync(() => activity.PerformCreate(null)).Wait();
         }
 
-        public static Page Page => Screen.Current;
+        public static Page Shown => Screen.Current;
+
+        // All that the app printed since it started: screens, dialogs, what the phone did
+        public static string Output
+        {
+            get
+            {
+                lock (output)
+                    return output.ToString();
+            }
+        }
 
         public static string Text => Screen.Render();
 
@@ -51,13 +71,22 @@ namespace EBike.Tests
             }
         }
 
-        public static void UntilShown<TPage>() where TPage : Page => Until(() => Page is TPage, typeof(TPage).Name);
+        public static void UntilShown<TPage>() where TPage : Page => Until(() => Shown is TPage, typeof(TPage).Name);
 
         public static IEnumerable<Element> All(Element root) => new[] { root }.Concat(root.LogicalChildren.SelectMany(All));
 
-        public static T Find<T>(Func<T, bool> match) where T : Element => All(Page).OfType<T>().First(match);
+        public static T Find<T>(Func<T, bool> match) where T : Element => All(Shown).OfType<T>().First(match);
 
         public static Button Button(string text) => Find<Button>(b => b.Text == text && b.IsVisible);
+
+        // A touch on a label lands on the nearest view around it that listens for taps
+        public static void TapText(string text)
+        {
+            Element element = Find<Label>(l => l.Text == text && l.IsVisible);
+            while (!(element is View view && view.GestureRecognizers.OfType<TapGestureRecognizer>().Any()))
+                element = element.Parent;
+            Tap((View)element);
+        }
 
         public static void Tap(View view)
         {

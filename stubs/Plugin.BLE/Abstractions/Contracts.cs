@@ -30,6 +30,7 @@ namespace Plugin.BLE.Abstractions.Contracts
         event EventHandler ScanTimeoutElapsed;
         event EventHandler<DeviceEventArgs> DeviceConnected;
         event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
+        event EventHandler<DeviceBondStateChangedEventArgs> DeviceBondStateChanged;
     }
 
     public interface IDevice

@@ -94,6 +94,7 @@ namespace Plugin.BLE.Simulation
         public event EventHandler ScanTimeoutElapsed;
         public event EventHandler<DeviceEventArgs> DeviceConnected;
         public event EventHandler<DeviceErrorEventArgs> DeviceConnectionLost;
+        public event EventHandler<DeviceBondStateChangedEventArgs> DeviceBondStateChanged;
 
         IEnumerable<SimulatedDevice> Devices => world.Bikes.Select(b => b.Device);
 
@@ -179,9 +180,12 @@ namespace Plugin.BLE.Simulation
             }
             if (!device.EndConnect())
                 throw new DeviceConnectionException($"Could not connect to {device.Name}: the bike is switched off or out of range");
+            bool bonded;
             lock (paired)
-                if (!paired.Contains(device))
+                if (bonded = !paired.Contains(device))
                     paired.Add(device);
+            if (bonded)
+                DeviceBondStateChanged?.Invoke(this, new DeviceBondStateChangedEventArgs(DeviceBondState.Bonded));
             DeviceConnected?.Invoke(this, new DeviceEventArgs(device));
         }
 

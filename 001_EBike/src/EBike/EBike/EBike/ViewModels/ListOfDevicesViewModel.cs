@@ -56,6 +56,7 @@ namespace EBike.ViewModels
         adapter = _adapter;
         DeleteCommand = new RelayCommand<object>(DeleteDeviceCommand, null);
         PairCommand = new RelayCommand<object>(PairDeviceCommand, null);
+        adapter.DeviceBondStateChanged += OnDeviceBond;
 
         CheckLocation(false);
       }
