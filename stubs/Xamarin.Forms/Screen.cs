@@ -10,7 +10,7 @@
 //   Slider       its value
 //   ListView     one line per item: "- " and the texts of the item's cell joined by " | "
 //   TextCell     its text and detail
-// Elements that are invisible (IsVisible false on them or an ancestor) are skipped, with what they hold.
+// Elements that are invisible (IsVisible false, Opacity 0 or scaled to nothing, on them or an ancestor) are skipped, with what they hold.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -48,7 +48,7 @@ namespace Xamarin.Forms
 
         static void Walk(Element e, Action<string> emit)
         {
-            if (e is VisualElement ve && !ve.IsVisible) return;
+            if (e is VisualElement ve && (!ve.IsVisible || ve.Opacity == 0 || ve.Scale == 0 || ve.ScaleX == 0 || ve.ScaleY == 0)) return;
             foreach (var text in TextsOf(e)) emit(text);
             if (e is ListView list)
             {

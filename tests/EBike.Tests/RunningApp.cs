@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading;
 using EBike.Droid;
 using EBike.Model;
+using EBike.Pages;
 using Plugin.Settings;
 using Xamarin.Forms;
 using Xunit;
@@ -24,7 +25,14 @@ namespace EBike.Tests
 
         public RunningApp(bool bikeOn = true, bool saved = true, string answers = "", Action<DeviceSettings> prepare = null)
         {
-            // the app a test before left running goes away, as when Android destroys its activity
+            // the app a test before left running goes away: the user leaves the dashboard, then Android destroys the activity
+            var dashboard = Application.Current?.MainPage?.Navigation.NavigationStack.OfType<MainBikePage>().FirstOrDefault();
+            if (dashboard != null)
+            {
+                Loaded(dashboard);
+                Device.InvokeOnMainThreadAsync(() => dashboard.CustomBackButtonAction()).Wait();
+                UntilShown<ListOfDevicesPage>();
+            }
             var previous = Screen.Current;
             if (previous != null)
                 Device.InvokeOnMainThreadAsync(() => previous.SendDisappearing()).Wait();
@@ -71,13 +79,22 @@ namespace EBike.Tests
             }
         }
 
+        // The dashboard's loading dialog is closed
+        public static void Loaded(Page dashboard) =>
+            Until(() => !((ViewModels.MainBikeViewModel)dashboard.BindingContext).RunMainThreadisFinished, "the bike's data loaded");
+
         public static void UntilShown<TPage>() where TPage : Page => Until(() => Shown is TPage, typeof(TPage).Name);
 
         public static IEnumerable<Element> All(Element root) => new[] { root }.Concat(root.LogicalChildren.SelectMany(All));
 
         public static T Find<T>(Func<T, bool> match) where T : Element => All(Shown).OfType<T>().First(match);
 
-        public static Button Button(string text) => Find<Button>(b => b.Text == text && b.IsVisible);
+        // The user waits until the button is on the screen, then clicks it
+        public static void Click(string text)
+        {
+            Until(() => Text.Contains("[" + text + "]"), text);
+            Find<Button>(b => b.Text == text && b.IsVisible).SendClicked();
+        }
 
         // A touch on a label lands on the nearest view around it that listens for taps
         public static void TapText(string text)

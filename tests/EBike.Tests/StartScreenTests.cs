@@ -18,7 +18,7 @@ namespace EBike.Tests
         {
             new RunningApp(saved: false);
             UntilShown<ListOfDevicesPage>();
-            Button("New Bike").SendClicked();
+            Click("New Bike");
             UntilShown<ScanPage>();
             var list = Find<ListView>(l => l.StyleId == "List");
             Until(() => list.TemplatedItems.Count == 1, "the bike found by the scan");
@@ -85,7 +85,7 @@ namespace EBike.Tests
                 store.AddRecordToHistory(new HistoryRecord(3, BikeName));
             });
             Until(() => Text.Contains("[History]"), "the history button");
-            Button("History").SendClicked();
+            Click("History");
             UntilShown<HistoryPage>();
             Until(() => Text.Contains(BikeName + " Error 0x03"), "the recorded error");
         }

@@ -21,7 +21,8 @@ namespace Plugin.BLE.Simulation
 
         internal readonly object Gate = new object();
         internal SimulatedDevice Device;
-        readonly byte[][] btom;
+        readonly byte[][] initial;
+        byte[][] btom;
         readonly byte[][] lastWrites = new byte[SimulatedDevice.MtoBIds.Length][];
         bool isOn;
 
@@ -32,7 +33,8 @@ namespace Plugin.BLE.Simulation
             Address = entry.Address;
             Rssi = entry.Rssi;
             isOn = entry.On;
-            btom = entry.Btom.Select(v => v.Select(Convert.ToByte).ToArray()).ToArray();
+            initial = entry.Btom.Select(v => v.Select(Convert.ToByte).ToArray()).ToArray();
+            btom = initial.Select(v => (byte[])v.Clone()).ToArray();
         }
 
         public Guid Id { get; }
@@ -54,10 +56,14 @@ namespace Plugin.BLE.Simulation
                 Device.RaiseConnectionLost();
         }
 
+        // A controller switched on starts again from its initial state
         public void SwitchOn()
         {
             lock (Gate)
+            {
                 isOn = true;
+                btom = initial.Select(v => (byte[])v.Clone()).ToArray();
+            }
         }
 
         public byte[] GetBtoM(int index)

@@ -1785,7 +1785,7 @@ namespace EBike.ViewModels
 
 
 			reconnect = true;
-			while (reconnect)
+			while (reconnect && e.Device.State != DeviceState.Connected)
 			{
 				try
 				{
