@@ -152,5 +152,35 @@ namespace EBike.Tests
             Until(() => Text.Contains(EBike.Resources.Main_Errorcode + "5: " + EBike.Resources.Error5), "the error shown");
             Until(() => Store.GetHistory().Any(h => h.ErrorCode == 5 && h.DeviceName == BikeName), "the error recorded");
         }
+    
+        [Fact]
+        public void HoldingTheModeNameOffersTheModes()
+        {
+            new RunningApp(answers: EBike.Resources.AssistName_Speed + "\n");
+            OpenDashboard();
+            var name = Find<Button>(b => b.StyleId == "lbGlobalAssitName");
+            name.SendPressed();
+            Until(() => Output.Contains(EBike.Resources.SelectDrivingMode), "the modes offered");
+            name.SendReleased();
+            Until(() => Bike.LastWrite(0)?[0] == 1, "speed mode written");
+        }
+
+        [Fact]
+        public void TheMenuAndTheButtonsOpenTheOtherPages()
+        {
+            new RunningApp();
+            OpenDashboard();
+            Click("Settings");
+            UntilShown<SettingsPage>();
+            Tap(Find<Controls.FrameButtonControl>(f => true));
+            UntilShown<MainBikePage>();
+            Click("Map");
+            UntilShown<MapPage>();
+            Click("Bike");
+            UntilShown<MainBikePage>();
+            Click(EBike.Resources.Menu_title);
+            Click(EBike.Resources.Menu_About);
+            UntilShown<AboutPage>();
+        }
     }
 }

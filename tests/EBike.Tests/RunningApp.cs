@@ -105,9 +105,9 @@ namespace EBike.Tests
             Tap((View)element);
         }
 
-        public static void Tap(View view)
+        public static void Tap(View view, int taps = 1)
         {
-            foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+            foreach (var tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().Where(t => t.NumberOfTapsRequired == taps).ToList())
                 tap.SendTapped(view);
         }
     }

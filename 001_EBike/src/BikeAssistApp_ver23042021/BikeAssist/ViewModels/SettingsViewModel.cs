@@ -750,8 +750,10 @@ namespace EBike.ViewModels
             }
             set
             {
+                devicettings.DelRecord(BikeSettings);
                 BikeSettings.Name = value;
                 SaveSettings();
+                devicettings.LastID = BikeSettings.ID;
             }
         }
 
@@ -1002,6 +1004,7 @@ namespace EBike.ViewModels
                 if (BikeSettings.Units != value)
                 {
                     BikeSettings.Units = value;
+                    SaveSettings();
                     RaiseProperty(nameof(setUnits));
                 }
                 RaiseProperty(nameof(SpeedUnit));
@@ -1127,6 +1130,7 @@ namespace EBike.ViewModels
             set
             {
                 BikeSettings.ResetTime = value;
+                SaveSettings();
                 RaiseProperty(nameof(ResetTime));
                 RaiseProperty(nameof(sResetTime));
             }

@@ -1052,6 +1052,7 @@ namespace EBike.ViewModels
             }
             MaxLineInLog++;
             BaseLog = BaseLog + (t + " - " + info + "\r\n");
+            AddTologCSV(info);
             BikeServices.UpadteLog();
             if (BaseLog.Length > 131072)
             {
@@ -1059,15 +1060,27 @@ namespace EBike.ViewModels
             }
 
         }
+        private static volatile string baseLogCSV = "";
+        static string LogFile(string name)
+        {
+            var folder = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EBike");
+            System.IO.Directory.CreateDirectory(folder);
+            return System.IO.Path.Combine(folder, name);
+        }
         public void SaveBaseLog()
         {
+            System.IO.File.AppendAllText(LogFile("log.txt"), BaseLog);
+            BaseLog = "";
         }
         public void SaveBaseLogCSV()
         {
+            System.IO.File.AppendAllText(LogFile("log.csv"), baseLogCSV);
+            baseLogCSV = "";
         }
 
         public void AddTologCSV(string info)
         {
+            baseLogCSV += DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + ";" + info.Replace("\r", "").Replace(";", ",") + "\r\n";
         }
 
 
@@ -1851,7 +1864,7 @@ namespace EBike.ViewModels
 
                 if (BikeSettings.MaxSpeed == 0)
                     BikeSettings.MaxSpeed = (speed / 10.0f);
-                if ((speed / 10.0f) > BikeSettings.MaxSpeed)
+                if ((speed / 10.0f) < BikeSettings.MaxSpeed)
                     BikeSettings.MaxSpeed = (speed / 10.0f);
 
                 

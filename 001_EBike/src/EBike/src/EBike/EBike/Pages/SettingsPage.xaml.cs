@@ -69,6 +69,22 @@ namespace EBike.Pages
                 PlaceInRow(backlightLabel, 3);
                 contentGrid.Children.Add(backlightLabel);
 
+                var brightnessLayout = new StackLayout
+                {
+                    Orientation = StackOrientation.Horizontal,
+                    IsVisible = isAndroid
+                };
+                PlaceInRow(brightnessLayout, 4);
+                var brightnessSlider = new Slider { Maximum = 255, HorizontalOptions = LayoutOptions.FillAndExpand };
+                brightnessSlider.SetBinding(Slider.ValueProperty, new Binding("ProgressBrightness", BindingMode.OneWay));
+                brightnessSlider.ValueChanged += root.Brightness_ValueChanged;
+                var autoSwitch = new Switch { VerticalOptions = LayoutOptions.Center };
+                autoSwitch.SetBinding(Switch.IsToggledProperty, new Binding("IsAuto", BindingMode.TwoWay));
+                autoSwitch.Toggled += root.SwitchMode_ValueChanged;
+                brightnessLayout.Children.Add(brightnessSlider);
+                brightnessLayout.Children.Add(autoSwitch);
+                contentGrid.Children.Add(brightnessLayout);
+
                 var modeLayout = new StackLayout
                 {
                     Orientation = StackOrientation.Horizontal,
