@@ -19,6 +19,7 @@ namespace EBike.Tests
             Find<ListView>(l => true).NotifyRowTapped(0);
             UntilShown<MainBikePage>();
             Loaded(Shown);
+            Until(() => Text.Contains("MODE: " + EBike.Resources.Main_AssistName_power), "the bike's mode");
         }
 
         static bool Shows(string line) => Text.Split('\n').Contains(line);
@@ -133,6 +134,7 @@ namespace EBike.Tests
             Find<Button>(b => b.StyleId == "SelectMode").SendClicked();
             Click(EBike.Resources.AssistName_Speed);
             Until(() => Bike.GetBtoM(4)[0] == 1 && (Bike.GetBtoM(6)[0] & 1) == 1, "speed mode and light on");
+            Until(() => Store.GetRecord(Store.GetListOfDevices().Single()).BikeMode == 1, "the mode the bike took saved");
             Bike.SwitchOff();
             Bike.SwitchOn();
             Until(() => Bike.GetBtoM(4)[0] == 1 && (Bike.GetBtoM(6)[0] & 1) == 1, "speed mode and light restored", 30000);
