@@ -79,9 +79,9 @@ namespace EBike.Tests
             }
         }
 
-        // The dashboard's loading dialog is closed
+        // The dashboard's loading dialog is closed and the bike's data is shown
         public static void Loaded(Page dashboard) =>
-            Until(() => !((ViewModels.MainBikeViewModel)dashboard.BindingContext).RunMainThreadisFinished, "the bike's data loaded");
+            Until(() => !((ViewModels.MainBikeViewModel)dashboard.BindingContext).RunMainThreadisFinished && !Screen.Render(dashboard).Contains("FW N/A"), "the bike's data loaded");
 
         public static void UntilShown<TPage>() where TPage : Page => Until(() => Shown is TPage, typeof(TPage).Name);
 
