@@ -77,7 +77,25 @@ namespace Xamarin.Forms
         }
 
         // ----- resources -----
-        internal virtual ResourceDictionary OwnResources => null;
+        // The resources of the elements that have them (visual elements and the application)
+        ResourceDictionary _resources;
+
+        internal ResourceDictionary OwnResources => _resources;
+
+        internal ResourceDictionary GetResources()
+        {
+            if (_resources == null) SetResources(new ResourceDictionary());
+            return _resources;
+        }
+
+        internal void SetResources(ResourceDictionary value)
+        {
+            if (ReferenceEquals(_resources, value)) return;
+            if (_resources != null) _resources.Changed -= RefreshResources;
+            _resources = value;
+            if (value != null) value.Changed += RefreshResources;
+            RefreshResources();
+        }
 
         internal bool TryFindResource(string key, out object value)
         {
@@ -148,7 +166,6 @@ namespace Xamarin.Forms
             propertyChanged: (b, o, n) => ((VisualElement)b).ApplyStyle((Style)n ?? ((VisualElement)b).FindImplicitStyle()));
 
         readonly object _styleGate = new object();
-        ResourceDictionary _resources;
         Style _appliedStyle;
         IList<Behavior> _behaviors;
 
@@ -172,24 +189,7 @@ namespace Xamarin.Forms
 
         public IList<Behavior> Behaviors => _behaviors ?? (_behaviors = new ElementCollection<Behavior>(b => b.AttachTo(this), b => b.DetachFrom(this)));
 
-        public ResourceDictionary Resources
-        {
-            get
-            {
-                if (_resources == null) Resources = new ResourceDictionary();
-                return _resources;
-            }
-            set
-            {
-                if (ReferenceEquals(_resources, value)) return;
-                if (_resources != null) _resources.Changed -= RefreshResources;
-                _resources = value;
-                if (value != null) value.Changed += RefreshResources;
-                RefreshResources();
-            }
-        }
-
-        internal override ResourceDictionary OwnResources => _resources;
+        public ResourceDictionary Resources { get => GetResources(); set => SetResources(value); }
 
         internal override void ApplyResources()
         {

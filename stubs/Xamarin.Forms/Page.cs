@@ -14,7 +14,6 @@ namespace Xamarin.Forms
     {
         static Application s_current;
         Page _mainPage;
-        ResourceDictionary _resources;
         volatile bool _started;
 
         public Application() { Current = this; }
@@ -37,24 +36,7 @@ namespace Xamarin.Forms
             }
         }
 
-        public ResourceDictionary Resources
-        {
-            get
-            {
-                if (_resources == null) Resources = new ResourceDictionary();
-                return _resources;
-            }
-            set
-            {
-                if (ReferenceEquals(_resources, value)) return;
-                if (_resources != null) _resources.Changed -= RefreshResources;
-                _resources = value;
-                if (value != null) value.Changed += RefreshResources;
-                RefreshResources();
-            }
-        }
-
-        internal override ResourceDictionary OwnResources => _resources;
+        public ResourceDictionary Resources { get => GetResources(); set => SetResources(value); }
 
         protected override IEnumerable<Element> GetLogicalChildren()
         {
