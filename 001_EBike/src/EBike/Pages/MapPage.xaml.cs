@@ -19,7 +19,7 @@ namespace EBike.Pages
     {
         Position PreviousPosition;
         double ZoomLevel = 16.0;
-        bool isTracking;
+        int tracking;
 
         public MapPage()
         {
@@ -39,22 +39,31 @@ namespace EBike.Pages
             base.OnAppearing();
             var vm = BindingContext as MapViewModel;
             if (vm.HomePosition.Latitude != 0 || vm.HomePosition.Longitude != 0)
-                MyMap.Pins.Add(new Pin { Label = EBike.Resources.Map_SetHomePoint, Position = vm.HomePosition });
+                ShowHome(vm.HomePosition);
+            // one timer while the page is shown: a timer of an earlier appearance stops at its next tick
+            var run = ++tracking;
             vm.ShowGetPosition();
             await UpdatePosition();
             vm.HideGetPosition();
-            isTracking = true;
             Device.StartTimer(TimeSpan.FromSeconds(1), () =>
             {
+                if (run != tracking)
+                    return false;
                 UpdatePosition();
-                return isTracking;
+                return true;
             });
         }
 
         protected override void OnDisappearing()
         {
-            isTracking = false;
+            tracking++;
             base.OnDisappearing();
+        }
+
+        void ShowHome(Position home)
+        {
+            MyMap.Pins.Clear();
+            MyMap.Pins.Add(new Pin { Label = EBike.Resources.Map_SetHomePoint, Position = home });
         }
 
         async Task UpdatePosition()
@@ -95,8 +104,7 @@ namespace EBike.Pages
             var vm = BindingContext as MapViewModel;
             vm.HomePosition = PreviousPosition;
             vm.SaveSettings();
-            MyMap.Pins.Clear();
-            MyMap.Pins.Add(new Pin { Label = EBike.Resources.Map_SetHomePoint, Position = PreviousPosition });
+            ShowHome(PreviousPosition);
             vm.ShowMessageAddedHomePosition();
             HomeButtons.IsVisible = false;
         }
