@@ -18,7 +18,8 @@ namespace EBike.Singletons
                 var list = ServiceJson.FromJson(reader.ReadToEnd()).ToList();
                 foreach (var item in list)
                 {
-                    var characteristic = BaseViewModel.BikeServices?.serviceBtoMModel.listBtoM.FirstOrDefault(c => c.UUID == Guid.Parse(item.Uuid));
+                    var uuid = Guid.Parse(item.Uuid);
+                    var characteristic = BaseViewModel.BikeServices?.serviceBtoMModel.listBtoM.FirstOrDefault(c => c.UUID == uuid);
                     item.bValue = characteristic?.Value ?? new byte[0];
                 }
                 return list;

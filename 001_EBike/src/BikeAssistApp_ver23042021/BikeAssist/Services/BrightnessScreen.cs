@@ -8,10 +8,7 @@ namespace EBike.Services
     {
         public float Value { get; set; }
     }
-}
 
-namespace EBike.Services
-{
     // Screen brightness of the phone (0..255) and its automatic mode
     public interface IBrightnessScreen
     {
