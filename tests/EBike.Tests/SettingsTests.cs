@@ -90,7 +90,7 @@ namespace EBike.Tests
         }
 
         [Fact]
-        public void WheelSizePlusIsWrittenToTheBike()
+        public void WheelSizePlusAndTheSliderAreWrittenToTheBike()
         {
             new RunningApp();
             OpenSettings(1);
@@ -99,6 +99,22 @@ namespace EBike.Tests
             plus.SendReleased();
             Until(() => Bike.LastWrite(7)?[0] == 219 && Bike.GetBtoM(7)[0] == 219, "the wheel size written");
             Until(() => Text.Contains("219"), "the new size shown");
+            var slider = Find<Slider>(s => s.Maximum == 250);
+            slider.SetValueFromRenderer(Slider.ValueProperty, 200.0);
+            slider.SendDragCompleted();
+            Until(() => Bike.LastWrite(7)?[0] == 200 && Bike.GetBtoM(7)[0] == 200, "the dragged size written");
+        }
+
+        [Fact]
+        public void TheParameterListReadsTwoByteValuesLowByteFirst()
+        {
+            new RunningApp(prepare: store =>
+            {
+                Bike.SetBtoM(3, new byte[] { 208, 7 });
+                Bike.SetBtoM(8, new byte[] { 160, 15 });
+            });
+            OpenSettings(1);
+            Until(() => Text.Contains("- Speed | 200 | ms") && Text.Contains("- RemainingBatteryCapacity | 4 | Ah"), "the two-byte values");
         }
 
         [Fact]

@@ -270,8 +270,9 @@ namespace EBike.Pages
 			SettingsViewModel setting = this.BindingContext as SettingsViewModel;
 			setting.NigthMode = !setting.NigthMode;
 		}
-		public void SetWheelSize(object sender, EventArgs args)
+		public async void SetWheelSize(object sender, EventArgs args)
 		{
+			await (this.BindingContext as SettingsViewModel).SetWheelSize();
 		}
 		void Name_Completed(object sender, EventArgs e)
 		{

@@ -20,7 +20,9 @@ namespace EBike.Singletons
                 {
                     var uuid = Guid.Parse(item.Uuid);
                     var characteristic = BaseViewModel.BikeServices?.serviceBtoMModel.listBtoM.FirstOrDefault(c => c.UUID == uuid);
-                    item.bValue = characteristic?.Value ?? new byte[0];
+                    var value = characteristic?.Value ?? new byte[0];
+                    // the bike sends two-byte values low byte first, ServiceJson reads them high byte first
+                    item.bValue = item.Length == 2 ? value.Reverse().ToArray() : value;
                 }
                 return list;
             }

@@ -1077,6 +1077,7 @@ namespace EBike.ViewModels
         public void BaseLogClear()
         {
             BaseLogDisplay = "";
+            RaiseProperty(nameof(BaseLog_Display));
         }
         public Mvvmicro.RelayCommand Save_BaseLog
         {
