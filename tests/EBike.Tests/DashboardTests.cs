@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using EBike.Model;
 using EBike.Pages;
 using Plugin.BLE.Simulation;
 using Xamarin.Forms;
@@ -20,6 +21,16 @@ namespace EBike.Tests
             UntilShown<MainBikePage>();
             Loaded(Shown);
             Until(() => Text.Contains("MODE: " + EBike.Resources.Main_AssistName_power), "the bike's mode");
+        }
+
+        // The last bike used, with 12.3 km on its trip, kept between connects for four hours
+        internal static void AKeptTripOf12km(DeviceSettings store)
+        {
+            var record = store.GetRecord(store.GetListOfDevices().Single());
+            record.TripDistance = 12345;
+            record.ResetTime = 240;
+            store.AddRecord(record);
+            store.LastID = record.ID;
         }
 
         static bool Shows(string line) => Text.Split('\n').Contains(line);
@@ -100,14 +111,7 @@ namespace EBike.Tests
         [Fact]
         public void TheInfoPanelCyclesAndClearResetsTheTrip()
         {
-            new RunningApp(prepare: store =>
-            {
-                var record = store.GetRecord(store.GetListOfDevices().Single());
-                record.TripDistance = 12345;
-                record.ResetTime = 240;
-                store.AddRecord(record);
-                store.LastID = record.ID;
-            });
+            new RunningApp(prepare: AKeptTripOf12km);
             OpenDashboard();
             Until(() => Text.Contains("12.3"), "the trip distance");
             Click(">");

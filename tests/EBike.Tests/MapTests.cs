@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using EBike.Pages;
+using Xamarin.Forms.GoogleMaps;
 using Xunit;
 using static EBike.Tests.RunningApp;
 
@@ -19,6 +20,24 @@ namespace EBike.Tests
             Until(() => Text.Contains("map centre 48.1,11.5"), "the map centred on the rider");
             Environment.SetEnvironmentVariable("EBIKE_POSITION", "48.2,11.6");
             Until(() => Text.Contains("map centre 48.2,11.6"), "the map following the rider");
+            Environment.SetEnvironmentVariable("EBIKE_POSITION", "48.3,11.7");
+            var camera = Find<Map>(m => true);
+            Until(() => camera.CameraPosition.Tilt == 60, "the camera turned to the heading");
+            Assert.InRange(camera.CameraPosition.Bearing, 33, 35);
+        }
+
+        [Fact]
+        public void TheMapsBikeButtonReturnsToTheSameDashboard()
+        {
+            new RunningApp(prepare: DashboardTests.AKeptTripOf12km);
+            DashboardTests.OpenDashboard();
+            var dashboard = Shown;
+            Click("Map");
+            UntilShown<MapPage>();
+            Click("Bike");
+            Until(() => Shown == dashboard, "the same dashboard");
+            Assert.Single(dashboard.Navigation.NavigationStack.OfType<MainBikePage>());
+            Until(() => Text.Contains("12.3"), "the trip kept");
         }
 
         [Fact]

@@ -74,9 +74,12 @@ namespace EBike.Pages
             var position = new Position(location.Latitude, location.Longitude);
             if (MyMap.Polylines.Count == 0)
                 MyMap.Polylines.Add(new Polyline());
-            MyMap.Polylines[0].Positions.Add(position);
+            if (AreWeMoved(PreviousPosition, position))
+                MyMap.Polylines[0].Positions.Add(position);
             CenterLocation(position);
-            BikeMoved(position);
+            // BikeMoved drops the oldest of three track points and turns the camera along the other two
+            if (MyMap.Polylines[0].Positions.Count == 3)
+                BikeMoved(position);
         }
 
         bool AreWeMoved(Position from, Position to)
@@ -92,6 +95,30 @@ namespace EBike.Pages
             var y = Math.Sin(dLon) * Math.Cos(lat2);
             var x = Math.Cos(lat1) * Math.Sin(lat2) - Math.Sin(lat1) * Math.Cos(lat2) * Math.Cos(dLon);
             return (Math.Atan2(y, x) * 180 / Math.PI + 360) % 360;
+        }
+
+        public void OnTapBike(object sender, EventArgs args)
+        {
+            var vm = BindingContext as MapViewModel;
+            if (!vm.locktap)
+            {
+                if (!OnBike())
+                {
+                    vm.SettingsBike(null);
+                }
+            }
+        }
+
+        public async void OnTapSetting(object sender, EventArgs args)
+        {
+            var vm = BindingContext as MapViewModel;
+            if (!vm.locktap)
+            {
+                if (!await OnSetting())
+                {
+                    vm.SettingsShow(null);
+                }
+            }
         }
 
         void SetHome_Clicked(object sender, EventArgs e)
