@@ -1,6 +1,7 @@
 // Stand-in for Mono.Android (the Android API of Xamarin.Android): only what the EBike Android head calls.
 // The "phone" here is this process: system settings live in memory, the light sensor reports the lux in
 // EBIKE_LUX, the API level comes from EBIKE_ANDROID_SDK (default 30), and what Android would show is printed.
+// As on Android, an activity started from a context that is no activity needs the new-task flag.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,6 +12,23 @@ namespace Android.Runtime
     public static class ResourceIdManager
     {
         public static void UpdateIdValues()
+        {
+        }
+    }
+
+    public interface IJavaObject : IDisposable
+    {
+        IntPtr Handle { get; }
+    }
+}
+
+namespace Java.Lang
+{
+    public class Object : Android.Runtime.IJavaObject
+    {
+        public IntPtr Handle => IntPtr.Zero;
+
+        public void Dispose()
         {
         }
     }
@@ -42,6 +60,12 @@ namespace Android.OS
 
 namespace Android.Content
 {
+    [Flags]
+    public enum ActivityFlags
+    {
+        NewTask = 0x10000000
+    }
+
     public class Intent
     {
         public Intent(string action)
@@ -50,6 +74,14 @@ namespace Android.Content
         }
 
         public string Action { get; }
+
+        public ActivityFlags Flags { get; private set; }
+
+        public Intent AddFlags(ActivityFlags flags)
+        {
+            Flags |= flags;
+            return this;
+        }
     }
 
     public class ContentResolver
@@ -73,6 +105,8 @@ namespace Android.Content
 
         public void StartActivity(Intent intent)
         {
+            if (!(this is Android.App.Activity) && !intent.Flags.HasFlag(ActivityFlags.NewTask))
+                throw new Android.Util.AndroidRuntimeException("Calling startActivity() from outside of an Activity context requires the FLAG_ACTIVITY_NEW_TASK flag.");
             Console.WriteLine($"[android] start activity {intent.Action}");
         }
     }
@@ -85,7 +119,6 @@ namespace Android.App
         // What Android's activity thread calls to run the lifecycle
         public void PerformCreate(Android.OS.Bundle savedInstanceState)
         {
-            Application.Context = this;
             OnCreate(savedInstanceState);
         }
 
@@ -94,9 +127,10 @@ namespace Android.App
         }
     }
 
-    public static class Application
+    // The application's own context, which is no activity
+    public class Application : Android.Content.Context
     {
-        public static Android.Content.Context Context { get; internal set; }
+        public static Android.Content.Context Context { get; } = new Application();
     }
 }
 
@@ -157,8 +191,14 @@ namespace Android.Hardware
         public IList<float> Values { get; internal set; }
     }
 
-    public interface ISensorEventListener
+    public enum SensorStatus
     {
+        Unreliable = 0
+    }
+
+    public interface ISensorEventListener : Android.Runtime.IJavaObject
+    {
+        void OnAccuracyChanged(Sensor sensor, SensorStatus accuracy);
         void OnSensorChanged(SensorEvent e);
     }
 
@@ -223,6 +263,11 @@ namespace Android.Bluetooth
 
 namespace Android.Util
 {
+    public class AndroidRuntimeException : Exception
+    {
+        public AndroidRuntimeException(string message) : base(message) { }
+    }
+
     public static class Log
     {
         public static int Info(string tag, string msg) => Write("I", tag, msg);

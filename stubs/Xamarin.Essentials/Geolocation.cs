@@ -1,5 +1,6 @@
 // Stand-in for Xamarin.Essentials (Location, Geolocation): the phone's position is the one in EBIKE_POSITION
-// ("latitude,longitude", invariant culture); none when it is not set.
+// ("latitude,longitude", invariant culture); none when it is not set. With EBIKE_GPS=off the phone's location is
+// switched off, and asking for the current position fails as it does on the phone.
 using System;
 using System.Globalization;
 using System.Threading.Tasks;
@@ -18,9 +19,16 @@ namespace Xamarin.Essentials
         public double Longitude { get; set; }
     }
 
+    public class FeatureNotEnabledException : InvalidOperationException
+    {
+        public FeatureNotEnabledException(string message) : base(message) { }
+    }
+
     public static class Geolocation
     {
-        public static Task<Location> GetLocationAsync() => Task.FromResult(Configured());
+        public static Task<Location> GetLocationAsync() => Environment.GetEnvironmentVariable("EBIKE_GPS") == "off"
+            ? Task.FromException<Location>(new FeatureNotEnabledException("Location services are not enabled on the device."))
+            : Task.FromResult(Configured());
 
         public static Task<Location> GetLastKnownLocationAsync() => Task.FromResult(Configured());
 

@@ -23,9 +23,10 @@ namespace EBike.Tests
             Until(() => Text.Contains("MODE: " + EBike.Resources.Main_AssistName_power), "the bike's mode");
         }
 
-        // The last bike used, with 12.3 km on its trip, kept between connects for four hours
+        // The last bike used, with 12.3 km on its trip, kept between connects for four hours; the bike stands, so the trip stays
         internal static void AKeptTripOf12km(DeviceSettings store)
         {
+            Bike.SetBtoM(3, new byte[] { 0, 0 });
             var record = store.GetRecord(store.GetListOfDevices().Single());
             record.TripDistance = 12345;
             record.ResetTime = 240;

@@ -15,8 +15,12 @@ namespace EBike.Tests
             Environment.SetEnvironmentVariable("EBIKE_POSITION", "48.1,11.5");
             new RunningApp();
             DashboardTests.OpenDashboard();
+            // the phone's location is off when the map opens: the search for the position ends, and the map follows once it is on
+            Environment.SetEnvironmentVariable("EBIKE_GPS", "off");
             Click("Map");
             UntilShown<MapPage>();
+            Until(() => Output.Contains("[loading] done: " + EBike.Resources.Map_message_position), "the search for the position ended");
+            Environment.SetEnvironmentVariable("EBIKE_GPS", null);
             Until(() => Text.Contains("map centre 48.1,11.5"), "the map centred on the rider");
             Environment.SetEnvironmentVariable("EBIKE_POSITION", "48.2,11.6");
             Until(() => Text.Contains("map centre 48.2,11.6"), "the map following the rider");

@@ -41,6 +41,7 @@ namespace EBike.Tests
             var bikes = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "bikes.json"));
             File.WriteAllText(Path.Combine(Folder, "bikes.json"), bikeOn ? bikes : bikes.Replace("\"on\": true", "\"on\": false"));
             Environment.SetEnvironmentVariable("EBIKE_BIKES", Path.Combine(Folder, "bikes.json"));
+            Environment.SetEnvironmentVariable("EBIKE_GPS", null);
             Console.SetIn(new StringReader(answers));
             lock (output)
                 output.GetStringBuilder().Clear();

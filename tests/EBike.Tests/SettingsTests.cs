@@ -103,6 +103,15 @@ namespace EBike.Tests
             slider.SetValueFromRenderer(Slider.ValueProperty, 200.0);
             slider.SendDragCompleted();
             Until(() => Bike.LastWrite(7)?[0] == 200 && Bike.GetBtoM(7)[0] == 200, "the dragged size written");
+            // minus let go and plus held before minus's step is over: one step down, then up
+            var minus = Find<Button>(b => b.Text == "-");
+            var size = (Label)((StackLayout)minus.Parent).Children[1];
+            minus.SendPressed();
+            minus.SendReleased();
+            Until(() => size.Text == "199", "one step down");
+            plus.SendPressed();
+            Until(() => size.Text == "200", "one step up");
+            plus.SendReleased();
         }
 
         [Fact]
@@ -148,10 +157,10 @@ namespace EBike.Tests
         [Fact]
         public void TheServiceTabShowsTheFirmwareAndTheStatus()
         {
-            new RunningApp();
+            new RunningApp(prepare: store => Bike.SetBtoM(14, new byte[] { 13 }));
             OpenSettings(2);
             Bike.SetBtoM(0, new byte[] { 0x20 });
-            Until(() => Text.Contains(EBike.Resources.Service_string10 + "\n12"), "the firmware");
+            Until(() => Text.Contains(EBike.Resources.Service_string10 + "\n13"), "the firmware");
             Until(() => Text.Contains(EBike.Resources.Error2), "the controller's error");
         }
 

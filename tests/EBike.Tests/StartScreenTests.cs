@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using EBike.Model;
 using EBike.Pages;
@@ -43,6 +44,17 @@ namespace EBike.Tests
             ItemButton("Delete").SendClicked();
             Until(() => Output.Contains(string.Format(EBike.Resources.Message_delete, BikeName, BikeId)), "the question");
             Until(() => Find<ListView>(l => true).TemplatedItems.Count == left && Store.GetListOfDevices().Count == left, "the answer");
+        }
+
+        [Fact]
+        public void NewBikeWithTheLocationOffOffersItsSettings()
+        {
+            new RunningApp(saved: false, answers: "y\n");
+            Environment.SetEnvironmentVariable("EBIKE_GPS", "off");
+            UntilShown<ListOfDevicesPage>();
+            Click("New Bike");
+            Until(() => Output.Contains("[android] start activity android.settings.LOCATION_SOURCE_SETTINGS"), "the location settings opened");
+            Assert.IsType<ListOfDevicesPage>(Shown);
         }
 
         [Fact]

@@ -101,7 +101,7 @@ namespace EBike.Controls
                                     var _stackLayout = ((StackLayout)g[0]).Children;
                                     foreach (View _v in _stackLayout)
                                     {
-                                        if (_v is Label && ((Label)_v).FontFamily.Contains("Awesome"))
+                                        if (_v is Label && ((Label)_v).FontFamily?.Contains("Awesome") == true)
                                         {
                                             var _temp_v = (Label)_v;
                                             _temp_v.Rotation = 0;
@@ -121,7 +121,7 @@ namespace EBike.Controls
                                 {
                                     foreach (View _v in g)
                                     {
-                                        if (_v is Label && ((Label)_v).FontFamily.Contains("Awesome"))
+                                        if (_v is Label && ((Label)_v).FontFamily?.Contains("Awesome") == true)
                                         {
                                             var _temp_v = (Label)_v;
                                             _temp_v.Rotation = 0;

@@ -85,9 +85,9 @@ namespace EBike
             {
                 var permissionResult = await CrossPermissions.Current.RequestPermissionsAsync(permissions);
                 if (!permissionResult.ContainsKey(permissions[0]) || !permissionResult.ContainsKey(permissions[1]))
-                    return ((permissionStatus & permissionStatus2));
+                    return permissionStatus != PermissionStatus.Granted ? permissionStatus : permissionStatus2;
 
-                permissionStatus = permissionResult[permissions[0]] & permissionResult[permissions[1]];
+                permissionStatus = permissionResult[permissions[0]] != PermissionStatus.Granted ? permissionResult[permissions[0]] : permissionResult[permissions[1]];
 
                 if (permissionResult[permissions[0]] != PermissionStatus.Granted || permissionResult[permissions[1]] != PermissionStatus.Granted)
                 {

@@ -58,7 +58,7 @@ namespace EBike.Pages
                 if (vm != null)
                     vm.Resume();
 
-                if (vm.GetType() == typeof(ListOfDevicesViewModel) || vm.GetType() == typeof(SettingsViewModel))
+                if (vm?.GetType() == typeof(ListOfDevicesViewModel) || vm?.GetType() == typeof(SettingsViewModel))
                 {
                     FixToolBarItemsNotAppearingOnAndroid();
                 }

@@ -16,6 +16,7 @@ namespace EBike.Pages
 	{
 		bool longPress = false;
 		bool isPressed = false;
+		bool isPlus = false;
 
 		public SettingsPage()
 		{
@@ -62,6 +63,7 @@ namespace EBike.Pages
 				myCarousel.Position = 2;       
 			}
 			await Task.WhenAll(Boom.TranslateTo(Width * (myCarousel.Position * 2 + 1) / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
+			lApp.Opacity = lBike.Opacity = lService.Opacity = 1.0;
 			switch (myCarousel.Position)
 			{
 				case 0:
@@ -213,6 +215,7 @@ namespace EBike.Pages
 		} 
 		private async void ChangeValue(bool Plus) 
 		{
+			isPlus = Plus;
 			if (isPressed == true)
 			{
 				return;
@@ -226,7 +229,7 @@ namespace EBike.Pages
 					var i = 0;
 					do
 					{
-						if (Plus == true)
+						if (isPlus == true)
 						{
 							svm.CommandPlus();
 						}
@@ -237,11 +240,11 @@ namespace EBike.Pages
 						}
 						if (i++ < 10)
 							await Task.Delay(300);
-						else if (i++ < 15)
+						else if (i <= 15)
 							await Task.Delay(200);
-						else if (i++ < 20)
+						else if (i <= 20)
 							await Task.Delay(100);
-						else if (i++ < 25)
+						else if (i <= 25)
 							await Task.Delay(50);
 						else
 							await Task.Delay(25);

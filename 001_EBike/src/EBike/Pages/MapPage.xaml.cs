@@ -68,7 +68,15 @@ namespace EBike.Pages
 
         async Task UpdatePosition()
         {
-            var location = await Geolocation.GetLocationAsync();
+            Location location;
+            try
+            {
+                location = await Geolocation.GetLocationAsync();
+            }
+            catch (Exception)
+            {
+                return;
+            }
             if (location == null)
                 return;
             var position = new Position(location.Latitude, location.Longitude);
@@ -172,7 +180,7 @@ namespace EBike.Pages
                         var last = MyMap.Polylines[0].Positions[1];
                         var bearing = CalcBearing(first, last);
                         Location point = new Location(MyMap.Polylines[0].Positions[1].Latitude, MyMap.Polylines[0].Positions[1].Longitude);
-                        await MyMap.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(new Position(MyMap.Polylines[0].Positions[0].Latitude, MyMap.Polylines[0].Positions[0].Longitude), (double)ZoomLevel, bearing, 60.0)), TimeSpan.FromSeconds(1.0));
+                        await MyMap.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(new Position(MyMap.Polylines[0].Positions[1].Latitude, MyMap.Polylines[0].Positions[1].Longitude), (double)ZoomLevel, bearing, 60.0)), TimeSpan.FromSeconds(1.0));
                     }
                     catch (Exception)
                     {

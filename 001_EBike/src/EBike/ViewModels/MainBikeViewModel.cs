@@ -506,6 +506,7 @@ namespace EBike.ViewModels
 			bTimer = true;
 			Device.StartTimer(TimeSpan.FromSeconds(0.5), OnTimer);
 
+			BikeServices.UpdateCharacteristic -= UpdateCharacteristic;
 			BikeServices.UpdateCharacteristic += UpdateCharacteristic;
 
 			Adapter.DeviceConnectionLost -= OnDeviceConnectionLost;
@@ -871,7 +872,7 @@ namespace EBike.ViewModels
 						{
 							await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.LAMPMODE), new byte[] { ((IsLampOn) ? (byte)1 : (byte)0) });
 						}).Wait();
-						Task.Delay(50);
+						Task.Delay(50).Wait();
 					}
 					catch (Exception e)
                     {
@@ -995,7 +996,7 @@ namespace EBike.ViewModels
 						
 
 					BikeSettings.AssistLevel = (byte)mm1;
-					SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)mm1 });
+					await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)mm1 });
 
 				}
 

@@ -20,6 +20,7 @@ namespace EBike.Pages
         bool longPress = false;
 
         bool isPressed = false;
+        bool isPlus = false;
 
         bool bPressedAssitName = false;
         int Timer = 0;
@@ -122,7 +123,7 @@ namespace EBike.Pages
             if (mvm != null)
             {
                 mvm.DownTap = 0.5f;
-                Task.Delay(10);
+                Task.Delay(10).Wait();
                 longPress = true;
 
                 try
@@ -155,7 +156,7 @@ namespace EBike.Pages
             if (mvm != null)
             {
                 mvm.UpTap = 0.5f;
-                Task.Delay(10);
+                Task.Delay(10).Wait();
                 longPress = true;
 
                 try
@@ -182,6 +183,7 @@ namespace EBike.Pages
 
         private async void ChangeValue(bool Plus)
         {
+            isPlus = Plus;
             if (isPressed)
             {
                 return;
@@ -196,7 +198,7 @@ namespace EBike.Pages
                           int i = 0;
                           do
                           {
-                              if (Plus)
+                              if (isPlus)
                               {
                                   await mvm.AssistLevelUp();
                               }
@@ -214,15 +216,15 @@ namespace EBike.Pages
                               {
                                   await Task.Delay(300);
                               }
-                              else if (i++ < 15)
+                              else if (i <= 15)
                               {
                                   await Task.Delay(200);
                               }
-                              else if (i++ < 20)
+                              else if (i <= 20)
                               {
                                   await Task.Delay(100);
                               }
-                              else if (i++ < 25)
+                              else if (i <= 25)
                               {
                                   await Task.Delay(50);
                               }

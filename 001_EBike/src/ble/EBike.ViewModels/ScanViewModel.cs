@@ -84,16 +84,20 @@ namespace EBike.ViewModels
 
         private async void SecondScanForDevices()
         {
-            if (IsRefreshing) return;
+            try {
+                if (IsRefreshing) return;
 
-            firstScan = false;
+                firstScan = false;
 
-            Adapter.ScanTimeout = 5000;
+                Adapter.ScanTimeout = 5000;
 
-            _cancellationTokenSource = new CancellationTokenSource();
-            RaiseProperty("IsRefreshing");
-            await Adapter.StartScanningForDevicesAsync(_cancellationTokenSource.Token);
-            RaiseProperty("IsRefreshing");
+                _cancellationTokenSource = new CancellationTokenSource();
+                RaiseProperty("IsRefreshing");
+                await Adapter.StartScanningForDevicesAsync(_cancellationTokenSource.Token);
+                RaiseProperty("IsRefreshing");
+            }
+            catch (Exception e) {
+            }
         }
 
         private void AddOrUpdateDevice(IDevice device)

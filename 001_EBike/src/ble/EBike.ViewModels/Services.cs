@@ -39,7 +39,7 @@ namespace EBike.ViewModels
 
         public List<IList<IDescriptor>> Characteristics_Descriptor_BtoM = new List<IList<IDescriptor>>();
 
-        private static Device _device = null;
+        private Device _device = null;
 
         Stopwatch timer = new Stopwatch();
 
@@ -157,7 +157,7 @@ namespace EBike.ViewModels
             try {
                 if (Characteristics_BtoM == null) return false;
 
-                if (i > serviceBtoMModel.listBtoM.Count) return false;
+                if (i >= serviceBtoMModel.listBtoM.Count) return false;
 
                 if (i == -1) return false;
 
@@ -208,7 +208,7 @@ namespace EBike.ViewModels
             try {
                 if (Characteristics_BtoM == null) return false;
 
-                if (i > serviceBtoMModel.listBtoM.Count) return false;
+                if (i >= serviceBtoMModel.listBtoM.Count) return false;
 
                 if (i == -1) return false;
 
@@ -277,7 +277,7 @@ namespace EBike.ViewModels
                 try {
                     if (Characteristics_MtoB == null) return false;
 
-                    if (index > Characteristics_MtoB.Count) return false;
+                    if (index >= Characteristics_MtoB.Count) return false;
 
                     serviceMtoBModel.listMtoB[index].NeedWrite = true;
                     ret = await Characteristics_MtoB[index].WriteAsync(value);
@@ -328,7 +328,7 @@ namespace EBike.ViewModels
                 int index = 0;
                 try {
                     index = 0;
-                    while (index < serviceBtoMModel.listBtoM.Count) {
+                    while (index < Characteristics_BtoM.Count) {
                         if (Characteristics_BtoM[index].CanUpdate) {
                             Characteristics_BtoM[index].ValueUpdated -= CharacteristicOnValueUpdated;
                             await Characteristics_BtoM[index].StopUpdatesAsync();
@@ -348,7 +348,7 @@ namespace EBike.ViewModels
                 int index = 0;
                 try {
                     index = 0;
-                    while (index < serviceBtoMModel.listBtoM.Count) {
+                    while (index < Characteristics_BtoM.Count) {
                         Characteristics_BtoM[index].ValueUpdated -= CharacteristicOnValueUpdated;
                         index++;
                     }
@@ -371,7 +371,7 @@ namespace EBike.ViewModels
                     if (serviceBtoMModel.listBtoM[i].UUID == characteristicUpdatedEventArgs.Characteristic.Id) {
                         if (characteristicUpdatedEventArgs.Characteristic.Value.Length != 0) {
                             if (serviceBtoMModel.listBtoM[i].Value == null) serviceBtoMModel.listBtoM[i].Value = new byte[characteristicUpdatedEventArgs.Characteristic.Value.Length];
-                            if (serviceBtoMModel.listBtoM[i].Value.Length == 0) serviceBtoMModel.listBtoM[i].Value = new byte[characteristicUpdatedEventArgs.Characteristic.Value.Length];
+                            if (serviceBtoMModel.listBtoM[i].Value.Length != characteristicUpdatedEventArgs.Characteristic.Value.Length) serviceBtoMModel.listBtoM[i].Value = new byte[characteristicUpdatedEventArgs.Characteristic.Value.Length];
 
                             var date = DateTime.Now;
                             if (!serviceBtoMModel.listBtoM[i].time.Ticks.Equals(0)) {

@@ -18,7 +18,7 @@ namespace EBike.Droid.Services
 
         public void OpenSettings()
         {
-            Application.Context.StartActivity(new Intent(Android.Provider.Settings.ActionLocationSourceSettings));
+            Application.Context.StartActivity(new Intent(Android.Provider.Settings.ActionLocationSourceSettings).AddFlags(ActivityFlags.NewTask));
         }
     }
 }

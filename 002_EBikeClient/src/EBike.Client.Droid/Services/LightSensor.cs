@@ -9,7 +9,7 @@ using Xamarin.Forms;
 namespace EBike.Droid.Services
 {
     // The ambient light sensor, in lux
-    public class LightSensor : ILightSensor, ISensorEventListener
+    public class LightSensor : Java.Lang.Object, ILightSensor, ISensorEventListener
     {
         public event EventHandler<SensorValueChangedEventArgs> SensorValueChanged;
 
@@ -23,6 +23,10 @@ namespace EBike.Droid.Services
         public void Stop()
         {
             Manager.UnregisterListener(this);
+        }
+
+        public void OnAccuracyChanged(Sensor sensor, SensorStatus accuracy)
+        {
         }
 
         public void OnSensorChanged(SensorEvent e)

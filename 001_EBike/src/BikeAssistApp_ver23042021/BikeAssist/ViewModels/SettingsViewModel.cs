@@ -221,7 +221,8 @@ namespace EBike.ViewModels
 
             BaseBackGroundColor = BaseBackGroundColor;
 
-            progressWheelSize = BikeServices.serviceBtoMModel.WheelSizeCm;
+            if (BikeServices != null)
+                progressWheelSize = BikeServices.serviceBtoMModel.WheelSizeCm;
             progressWheelSizeInch = (int)Math.Round(progressWheelSize / 2.54f, MidpointRounding.ToEven);
             RaiseProperty(nameof(ProgressWheelSize));
             RaiseProperty(nameof(ProgressWheelSizeInch));

@@ -214,6 +214,7 @@ namespace EBike.ViewModels
                 RaiseProperty(nameof(FontSizeSmall));
                 RaiseProperty(nameof(FontSizeBigLarge));
                 RaiseProperty(nameof(FontSizeHugeLarge));
+                RaiseProperties(nameof(FontSizeMicro), nameof(FontSizeMediumLarge), nameof(FontMapBigSpeed), nameof(FontMapSmallSpped), nameof(FontMainBigSpeed), nameof(FontMainSmallSpeed));
             }
         }
         #endregion
@@ -575,10 +576,12 @@ namespace EBike.ViewModels
                         catch (DeviceConnectionException ex)
                         {
                             result = false;
+                            throw;
                         }
                         catch (Exception ex)
                         {
                             result = false;
+                            throw;
                         }
                     }
                 }
@@ -709,7 +712,8 @@ namespace EBike.ViewModels
         void onCancel()
         {
             isUserCancel = true;
-            tokenforConnection.Cancel();
+            tokenforConnection?.Cancel();
+            tokenSource?.Cancel();
         }
         void onCancelBonding()
         {
@@ -801,6 +805,7 @@ namespace EBike.ViewModels
                         }
                         catch (Exception ex)
                         {
+                            retry++;
                             if (Device.RuntimePlatform == "iOS" && retry == 1 && ex.Message.Contains("Code=8"))
                             {
                                 Dialogs.Alert(args.Device.Name + " is not visible");
@@ -1364,6 +1369,7 @@ namespace EBike.ViewModels
             catch (Exception ex)
             {
                 RunMainThreadisFinished = false;
+                isRunMain = false;
             }
         }
         static bool runMainThreadisFinished = false;
@@ -1379,9 +1385,10 @@ namespace EBike.ViewModels
                 if (!(isRunMain))
                 {
                     isRunMain = true ;
-                    if (BikeServices.CheckUpdateSpeed())                    
+                    tokenformainthread = new CancellationTokenSource();
+                    if (BikeServices != null && BikeServices.CheckUpdateSpeed())                    
                         BikeServices.UpdateSpeed -= AverageCalculate;
-                    if (BikeServices.CheckUpdateAverage30())
+                    if (BikeServices != null && BikeServices.CheckUpdateAverage30())
                         BikeServices.UpdateAverage30 -= AverageCalculate30s;
                     BikeServices = new Services(_device);
 
@@ -1409,6 +1416,7 @@ namespace EBike.ViewModels
             catch (Exception ex)
             {
                 RunMainThreadisFinished = false;
+                isRunMain = false;
             }
             return isRunMain;
         }
@@ -1520,8 +1528,8 @@ namespace EBike.ViewModels
                 await SetCharacteristicMtoB(0x09, new byte[] { BikeSettings.AssistLevel });
             if (BikeSettings.SetDistance == -1)
             {
-                SaveSettings();
                 BikeSettings.SetDistance = RemainingDistance;
+                SaveSettings();
             }
         }
 
@@ -1922,13 +1930,12 @@ namespace EBike.ViewModels
                 double rbc = BikeServices.serviceBtoMModel.RemainingBatteryCapacity;
                 if (AverageConsumption == 0)
                 {
-                    if ((RemainingBatteryCapacityPrev != UInt16.MaxValue || rbc != UInt16.MaxValue) && (RemainingBatteryCapacityPrev >= rbc))
+                    if ((RemainingBatteryCapacityPrev != UInt16.MaxValue && rbc != UInt16.MaxValue) && (RemainingBatteryCapacityPrev >= rbc))
                         AverageConsumption =
-                            3600.0 * (RemainingBatteryCapacityPrev - rbc) / 30.0 * 0.2f
-                            + RemainingBatteryCapacityPrev * 0.8f;
+                            3600.0 * (RemainingBatteryCapacityPrev - rbc) / 30.0;
                 }
                 else
-                    if ((RemainingBatteryCapacityPrev != UInt16.MaxValue || rbc != UInt16.MaxValue))
+                    if ((RemainingBatteryCapacityPrev != UInt16.MaxValue && rbc != UInt16.MaxValue))
                 {
                     if (RemainingBatteryCapacityPrev >= rbc)
                         AverageConsumption =

@@ -124,7 +124,7 @@ namespace EBike.Model
                     uint sp = (uint)((listBtoM[3].Value[1] << 8) + listBtoM[3].Value[0]);
 
                     if (sp > 49999) sp = 0;
-                    if (sp > 0) MaxSpeed = sp;
+                    if (sp > 0) MaxSpeed = sp / 10.0f;
                     
                     if (sp > 0)
                     {
@@ -375,10 +375,10 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[17].Result)
+                if (listBtoM[14].Result)
                 {
-                    if (listBtoM[17].Value[0] == 255) return "N/A";
-                    return String.Format("{0}", listBtoM[17].Value[0]);
+                    if (listBtoM[14].Value[0] == 255) return "N/A";
+                    return String.Format("{0}", listBtoM[14].Value[0]);
                 }
                 return "N/A";
             }

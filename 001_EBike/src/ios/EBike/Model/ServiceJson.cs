@@ -14,8 +14,8 @@ namespace EBike.Model
     public class ServiceJson : INotifyPropertyChanged
     {
 
-        byte[] bvalue;
-        byte[] bWvalue;
+        byte[] bvalue = new byte[0];
+        byte[] bWvalue = new byte[0];
         bool canWrite = false;
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -136,8 +136,7 @@ namespace EBike.Model
         {
             get
             {
-                Array.Reverse(bWvalue, 0, bWvalue.Length);
-                return bWvalue;
+                return bWvalue.Reverse().ToArray();
             }
             set
             {

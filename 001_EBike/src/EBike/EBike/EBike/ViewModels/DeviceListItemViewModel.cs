@@ -43,7 +43,7 @@ namespace EBike.ViewModels
     {
       get
       {
-        if (Device.Name.ToUpper().Contains("CYBENIA"))
+        if (Device.Name != null && Device.Name.ToUpper().Contains("CYBENIA"))
         {
           return "Pelviro  E-bike";
         }

@@ -415,12 +415,14 @@ namespace EBike.ViewModels
     /// </summary>
     private void onCancel ()
     {
+      bondingCancelled = true;
       tokenforBonding.Cancel();
 
     }
     Guid bondguid;
     private bool secondattempt;
     CancellationTokenSource tokenforBonding;
+    bool bondingCancelled;
 
     /// <summary>
     /// Device bonding command
@@ -432,6 +434,7 @@ namespace EBike.ViewModels
       DeviceName = device.Name;
       bondguid = device.Guid;
       secondattempt = false;
+      bondingCancelled = false;
       tokenforBonding = new CancellationTokenSource();
       tokenforBonding.CancelAfter(30000);
 
@@ -453,6 +456,8 @@ namespace EBike.ViewModels
         catch (Exception ex)
         {
 
+          if (bondingCancelled)
+            return;
           if (tokenforBonding.IsCancellationRequested)
             Dialogs.Alert("Timeout of bonding.\r\nPerhaps this is not bond to the device.\r\nPlease make the device visible", "Connection error");
           else
