@@ -57,6 +57,11 @@ namespace EBike.Tests
             Click(EBike.Resources.Map_btAdd);
             Until(() => Store.GetRecord(Store.GetListOfDevices().Single()).HomePosition.Latitude == 47.5, "the home point saved");
             Until(() => Output.Contains(EBike.Resources.Map_message_home), "the home point message");
+            // with the home pin shown, the camera still turns to the heading
+            Environment.SetEnvironmentVariable("EBIKE_POSITION", "47.6,9.8");
+            Until(() => Text.Contains("map centre 47.6,9.8"), "the map following the rider");
+            Environment.SetEnvironmentVariable("EBIKE_POSITION", "47.7,9.9");
+            Until(() => Find<Map>(m => true).CameraPosition.Tilt == 60, "the camera turned to the heading");
         }
 
         [Fact]

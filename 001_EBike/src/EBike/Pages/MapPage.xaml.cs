@@ -168,7 +168,7 @@ namespace EBike.Pages
         {
             try
             {
-                if(MyMap.Pins.Count != 1 && MyMap.Polylines != null && MyMap.Polylines?.Count <=1)
+                if(MyMap.Pins.Count <= 1 && MyMap.Polylines != null && MyMap.Polylines?.Count <=1)
                 {
                     try
                     {
