@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using EBike.Model;
 using Plugin.BLE.Simulation;
@@ -53,9 +52,9 @@ namespace EBike.Tests
         [Fact]
         public void TheHistoryKeepsNewErrorsOnlyAndAtMost21()
         {
-            var folder = Path.Combine(Path.GetTempPath(), "ebike-test-" + Guid.NewGuid().ToString("N"));
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
-            var store = new DeviceSettings(CrossSettings.Current);
+            // a settings folder of its own, and no bike of an earlier test still reporting its status
+            new RunningApp(saved: false);
+            var store = Store;
             store.ClearHistory();
             store.AddRecordToHistory(new HistoryRecord(0, "A"));
             store.AddRecordToHistory(new HistoryRecord(2, "A"));
