@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using EBike.Model;
 using Plugin.BLE.Simulation;
-using Plugin.Settings;
 using Xunit;
 using static EBike.Tests.RunningApp;
 
@@ -65,7 +64,7 @@ namespace EBike.Tests
                 store.AddRecordToHistory(new HistoryRecord(1 + i % 2, "A"));
             Assert.Equal(21, store.GetHistory().Count);
             store.ClearHistory();
-            Assert.Empty(new DeviceSettings(CrossSettings.Current).GetHistory());
+            Assert.Empty(Store.GetHistory());
         }
 
         [Fact]

@@ -67,7 +67,7 @@ namespace EBike.ViewModels
         #region Navigation
         public static INavigation _navigation;
         CancellationTokenSource tokenSource = null;
-        bool isUserCancel = false;
+        protected bool isUserCancel = false;
         bool tryfinddevice = false;
 
         #endregion

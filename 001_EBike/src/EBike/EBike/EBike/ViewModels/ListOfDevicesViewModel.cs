@@ -415,14 +415,13 @@ namespace EBike.ViewModels
     /// </summary>
     private void onCancel ()
     {
-      bondingCancelled = true;
+      isUserCancel = true;
       tokenforBonding.Cancel();
 
     }
     Guid bondguid;
     private bool secondattempt;
     CancellationTokenSource tokenforBonding;
-    bool bondingCancelled;
 
     /// <summary>
     /// Device bonding command
@@ -434,7 +433,7 @@ namespace EBike.ViewModels
       DeviceName = device.Name;
       bondguid = device.Guid;
       secondattempt = false;
-      bondingCancelled = false;
+      isUserCancel = false;
       tokenforBonding = new CancellationTokenSource();
       tokenforBonding.CancelAfter(30000);
 
@@ -456,7 +455,7 @@ namespace EBike.ViewModels
         catch (Exception ex)
         {
 
-          if (bondingCancelled)
+          if (isUserCancel)
             return;
           if (tokenforBonding.IsCancellationRequested)
             Dialogs.Alert("Timeout of bonding.\r\nPerhaps this is not bond to the device.\r\nPlease make the device visible", "Connection error");
