@@ -69,6 +69,7 @@ namespace EBike.Pages
             }
             catch (Exception ex)
             {
+                Controls.DeviceLog.Error(ex.ToString());
             }
         }
 
@@ -168,7 +169,7 @@ namespace EBike.Pages
             return find;
         }
 
-        public bool OnMap()
+        public async Task<bool> OnMap()
         {
             bool find = false;
             var stackslist = Navigation.NavigationStack.GetEnumerator();
@@ -186,7 +187,7 @@ namespace EBike.Pages
 
             for (int i = Navigation.NavigationStack.Count - 1; i > counter; i--)
             {
-                Navigation.PopAsync();
+                await Navigation.PopAsync();
             }
             return find;
         }

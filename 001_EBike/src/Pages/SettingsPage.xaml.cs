@@ -34,7 +34,8 @@ namespace EBike.Pages
 				myCarousel.PositionSelected += PositionSelected;
 				bvApp.Opacity = 1.0;
 			}
-			catch (Exception) {
+			catch (Exception ex) {
+				DeviceLog.Error(ex.ToString());
 			}
 
 		}
@@ -171,7 +172,7 @@ namespace EBike.Pages
 			if (vm.locktap == false)
 			{
 				vm.locktap = true;
-				if (OnMap()==false)
+				if (await OnMap()==false)
 				{ 
 				vm.SettingsMap(null);
 				}
@@ -197,7 +198,7 @@ namespace EBike.Pages
 			if (vm.locktap == false)
 			{
 				vm.locktap = true;
-				if (OnMap() == false)
+				if (await OnMap() == false)
 				{
 					vm.SettingsMap(null);
 				}

@@ -25,9 +25,9 @@ namespace EBike.Pages
 
                 this.InitializeComponent();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                
+                Controls.DeviceLog.Error(ex.ToString());
             }
         }
 

@@ -29,8 +29,9 @@ namespace EBike.Pages
                 InitializeComponent();
                 NavigationPage.SetHasBackButton(this, false);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Controls.DeviceLog.Error(ex.ToString());
             }
         }
 

@@ -19,8 +19,9 @@ namespace EBike.Pages
 
                 NavigationPage.SetHasBackButton(this, false);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                DeviceLog.Error(ex.ToString());
             }
         }
 

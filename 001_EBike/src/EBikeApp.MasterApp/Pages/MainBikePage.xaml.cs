@@ -94,7 +94,7 @@ namespace EBike.Pages
             var mbvm = BindingContext as MainBikeViewModel;
             if (!mbvm.locktap)
             {
-                if (!OnMap())
+                if (!await OnMap())
                 {
                     mbvm.SettingsMap(null);
                 }
@@ -105,7 +105,7 @@ namespace EBike.Pages
             var mbvm = BindingContext as MainBikeViewModel;
             if (!mbvm.locktap)
             {
-                if (!OnMap())
+                if (!await OnMap())
                 {
                     mbvm.SettingsMap(null);
                 }

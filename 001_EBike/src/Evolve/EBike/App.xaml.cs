@@ -19,8 +19,9 @@ namespace EBike
 
                 MainPage = new NavigationPage(new ListOfDevicesPage()){ BarBackgroundColor = Color.FromRgb(29, 29, 27), BarTextColor = Color.FromRgb(166, 167, 167) };
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Controls.DeviceLog.Error(ex.ToString());
             }
         }
 
@@ -34,8 +35,9 @@ namespace EBike
                 
                 MainPage = new NavigationPage(new ListOfDevicesPage());
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Controls.DeviceLog.Error(ex.ToString());
             }
         }
 

@@ -79,6 +79,7 @@ namespace EBike.ViewModels
                 RaiseProperty("IsRefreshing");
             }
             catch (Exception e) {
+                Dialogs.Alert(e.Message);
             }
         }
 
@@ -97,6 +98,7 @@ namespace EBike.ViewModels
                 RaiseProperty("IsRefreshing");
             }
             catch (Exception e) {
+                Dialogs.Alert(e.Message);
             }
         }
 

@@ -428,6 +428,7 @@ namespace EBike.ViewModels
                 }
             }
             catch (Exception e) {
+                Controls.DeviceLog.Error(e.ToString());
             }
         }
 

@@ -434,6 +434,7 @@ namespace EBike.ViewModels
       bondguid = device.Guid;
       secondattempt = false;
       isUserCancel = false;
+      tokenforBonding?.Dispose();
       tokenforBonding = new CancellationTokenSource();
       tokenforBonding.CancelAfter(30000);
 
