@@ -91,12 +91,12 @@ namespace EBike
 
                 if (permissionResult[permissions[0]] != PermissionStatus.Granted || permissionResult[permissions[1]] != PermissionStatus.Granted)
                 {
-                    string fom1 = (permissionResult[permissions[0]] != PermissionStatus.Granted) ? permissions[0].ToString() : "";
-                    string fom2 = (permissionResult[permissions[1]] != PermissionStatus.Granted) ? permissions[1].ToString() : "";
-                    string fom3 = fom1+((fom1.Length > 0 && fom2.Length > 0) ? " and " : "")+fom2;
+                    string deniedFirst = (permissionResult[permissions[0]] != PermissionStatus.Granted) ? permissions[0].ToString() : "";
+                    string deniedSecond = (permissionResult[permissions[1]] != PermissionStatus.Granted) ? permissions[1].ToString() : "";
+                    string deniedNames = deniedFirst+((deniedFirst.Length > 0 && deniedSecond.Length > 0) ? " and " : "")+deniedSecond;
 
-                    var title = $"{fom3} Permission";
-                    var question = $"To use the plugin the {fom3} permission is required.";
+                    var title = $"{deniedNames} Permission";
+                    var question = $"To use the plugin the {deniedNames} permission is required.";
                     var positive = "Settings";
                     var negative = "Cancel";
                     var task = Application.Current?.MainPage?.DisplayAlert(title, question, positive, negative);

@@ -26,10 +26,10 @@ namespace EBike.Controls
             HandleProgressChanged(1, 0);
         }
 
-        private Image CreateImage(string v1)
+        private Image CreateImage(string imageName)
         {
             var _res = new Image();
-            _res.Source = ImageSource.FromResource($"EBike.{v1}.png");
+            _res.Source = ImageSource.FromResource($"EBike.{imageName}.png");
             Children.Add(_res);
             return _res;
         }

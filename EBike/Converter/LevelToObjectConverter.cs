@@ -14,16 +14,16 @@ namespace EBike.Converter
 
             try
             {
-                int StatusMotor = int.Parse(value.ToString());
+                int level = int.Parse(value.ToString());
                 int param = int.Parse(parameter.ToString());
 
-                if (StatusMotor == 0)
+                if (level == 0)
                 {
                     return FalseObject;
                 }
                 else
                 {
-                    if (StatusMotor >= param)
+                    if (level >= param)
                     {
                         return TrueObject;
                     }

@@ -28,9 +28,9 @@ namespace EBike.Model
             NeedWrite = false;
         }
 
-        public CharacteristicModel(string name, Guid r_uuid, int indexRead)
+        public CharacteristicModel(string name, Guid uuid, int indexRead)
         {
-            UUID = r_uuid;
+            UUID = uuid;
             IndexRead = indexRead;
             Name = name;
             Result = false;

@@ -190,13 +190,13 @@ namespace EBike.Model
         public int ResetTime { get; set; }
 
 
-        public string HashFNV1a(string bytes)
+        public string HashFNV1a(string text)
         {
             ulong hash = 14695981039346656037;
 
-            for (int i = 0; i < bytes.Length; i++)
+            for (int i = 0; i < text.Length; i++)
             {
-                hash = hash ^ bytes[i];
+                hash = hash ^ text[i];
                 hash = hash * 1099511628211;
             }
 

@@ -16,7 +16,7 @@ namespace EBike.Model
         static List<HistoryRecord> lhr = null;
         static int lastError = 0;
         static string devicename = "";
-        List<String> lbr = null;
+        List<String> deviceIds = null;
 
         public DeviceSettings(ISettings settings)
         {
@@ -28,21 +28,21 @@ namespace EBike.Model
             string s = _settings.GetValueOrDefault(ListOfDevices, "", null);
             if (s != null)
             {
-                lbr = JsonConvert.DeserializeObject<List<String>>(s);
+                deviceIds = JsonConvert.DeserializeObject<List<String>>(s);
             }
 
-            if (lbr == null)
+            if (deviceIds == null)
             {
-                lbr = new List<String>();
+                deviceIds = new List<String>();
             }
-            return lbr;
+            return deviceIds;
         }
 
         public int CheckRecord(string id)
         {
             GetListOfDevices();
             int indx = -1;
-            indx = lbr.FindIndex(x => x == id);
+            indx = deviceIds.FindIndex(x => x == id);
 
             return indx;
         }
@@ -50,10 +50,10 @@ namespace EBike.Model
         public void AddRecord(DeviceRecord br)
         {
             int indx = this.CheckRecord(br.ID);
-            if (indx == -1) lbr.Add(br.ID);
-            else lbr[indx] = br.ID;
+            if (indx == -1) deviceIds.Add(br.ID);
+            else deviceIds[indx] = br.ID;
 
-            string sb = JsonConvert.SerializeObject(lbr);
+            string sb = JsonConvert.SerializeObject(deviceIds);
             _settings.AddOrUpdateValue(ListOfDevices, sb);
 
             sb = JsonConvert.SerializeObject(br);
@@ -77,9 +77,9 @@ namespace EBike.Model
         {
             int indx = this.CheckRecord(br.ID);
             if (indx == -1) return;
-            lbr.RemoveAt(indx);
+            deviceIds.RemoveAt(indx);
 
-            string sb = JsonConvert.SerializeObject(lbr);
+            string sb = JsonConvert.SerializeObject(deviceIds);
             _settings.AddOrUpdateValue(ListOfDevices, sb);
             _settings.Remove(br.ID);
         }

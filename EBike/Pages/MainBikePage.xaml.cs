@@ -408,7 +408,7 @@ namespace EBike.Pages
             return false;
         }
 
-        private void TapGestureRecognizer_Tapped(object sender, EventArgs e)
+        private void Back_Tapped(object sender, EventArgs e)
         {
             CustomBackButtonAction();
         }

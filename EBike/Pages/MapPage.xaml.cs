@@ -175,8 +175,8 @@ namespace EBike.Pages
                     {
                         
                         MyMap.MoveToRegion(MapSpan.FromCenterAndRadius(position, Distance.FromMeters(200.0)), true);
-                        var oldtime = MyMap.Polylines?.FirstOrDefault()?.Positions?.FirstOrDefault();
-                        MyMap.Polylines?.FirstOrDefault()?.Positions?.Remove(oldtime.Value);
+                        var oldestPosition = MyMap.Polylines?.FirstOrDefault()?.Positions?.FirstOrDefault();
+                        MyMap.Polylines?.FirstOrDefault()?.Positions?.Remove(oldestPosition.Value);
                         var first = MyMap.Polylines[0].Positions[0];
                         var last = MyMap.Polylines[0].Positions[1];
                         var bearing = CalcBearing(first, last);

@@ -11,7 +11,7 @@ namespace EBike.Pages
 {
     public partial class SettingsPage : BasePage
     {
-        private sealed partial class SettingsTemplate
+        private sealed partial class ApplicationTabTemplate
         {
             internal SettingsPage root;
             internal object[] parentValues;

@@ -11,7 +11,7 @@ namespace EBike.Pages {
 
 		private object LoadDataTemplate () {
 			var tapGesture = new TapGestureRecognizer ();
-			tapGesture.Tapped += Button_Clicked;
+			tapGesture.Tapped += ErrorLog_Tapped;
 
 			var scrollView = new ScrollView {
 				BackgroundColor = (Color) Resources ["BaseBackGroundColor" ],

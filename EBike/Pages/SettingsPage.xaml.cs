@@ -27,7 +27,7 @@ namespace EBike.Pages
 				InitializeComponent();
 				List.ItemsSource = Settings.AllSettings().Take(Settings.AllSettings().Count - 3).ToList();
 				myCarousel.ItemsSource = new CarouselPageTemplateList {
-					new DataTemplate(() => new SettingsTemplate { root = this, parentValues = new object[] { this } }.LoadDataTemplate()),
+					new DataTemplate(() => new ApplicationTabTemplate { root = this, parentValues = new object[] { this } }.LoadDataTemplate()),
 					new DataTemplate(() => Resources["BikeTab"]), new DataTemplate(LoadDataTemplate), new DataTemplate(() => Resources["DebugTab"]) };
 				NavigationPage.SetHasBackButton(this,false);
 				myCarousel.Position = 0;
@@ -45,13 +45,13 @@ namespace EBike.Pages
 			switch (myCarousel.Position)
 			{
 				default:						
-					var tasks = Task.WhenAll(Boom.TranslateTo(Width * 1 / 6 - 20, 0, 1000, Xamarin.Forms.Easing.BounceOut));
+					var tasks = Task.WhenAll(TabIndicator.TranslateTo(Width * 1 / 6 - 20, 0, 1000, Xamarin.Forms.Easing.BounceOut));
 					break;
 				case 1:
-					tasks = Task.WhenAll(Boom.TranslateTo(Width * 1 / 2 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
+					tasks = Task.WhenAll(TabIndicator.TranslateTo(Width * 1 / 2 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
 					break;
 				case 2:	
-					tasks = Task.WhenAll(Boom.TranslateTo(Width * 5 / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
+					tasks = Task.WhenAll(TabIndicator.TranslateTo(Width * 5 / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
 					break;
 				}
 			}
@@ -63,7 +63,7 @@ namespace EBike.Pages
 			{
 				myCarousel.Position = 2;       
 			}
-			await Task.WhenAll(Boom.TranslateTo(Width * (myCarousel.Position * 2 + 1) / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
+			await Task.WhenAll(TabIndicator.TranslateTo(Width * (myCarousel.Position * 2 + 1) / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
 			lApp.Opacity = lBike.Opacity = lService.Opacity = 1.0;
 			switch (myCarousel.Position)
 			{
@@ -96,17 +96,17 @@ namespace EBike.Pages
 		private async void OnAppliaction(object sender, EventArgs e)
 		{
 			myCarousel.Position = 0;
-			await Task.WhenAll(Boom.TranslateTo(Width * 1 / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
+			await Task.WhenAll(TabIndicator.TranslateTo(Width * 1 / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
 		}
 		public async void OnService(object sender, EventArgs e)
 		{
 			myCarousel.Position = 2;
-			await Task.WhenAll(Boom.TranslateTo(Width * 5 / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
+			await Task.WhenAll(TabIndicator.TranslateTo(Width * 5 / 6 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
 		}
 		public async void OnBike(object sender, EventArgs e)
 		{
 			myCarousel.Position = 1;
-			await Task.WhenAll(Boom.TranslateTo(Width * 1 / 2 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
+			await Task.WhenAll(TabIndicator.TranslateTo(Width * 1 / 2 - 20, 0, 500, Xamarin.Forms.Easing.BounceOut));
 		}
 		public void OnDebug(object sender, EventArgs e)
 		{
@@ -286,10 +286,10 @@ namespace EBike.Pages
 		}
 		async void TapLabelESPicker_Tapped(object sender, EventArgs e)
 		{
-			var LL = new List<string>();
+			var option = new List<string>();
 			var svm = (this.BindingContext as SettingsViewModel);
-			LL.Add(EBike.Resources.AssistName_Speed);
-			LL.Add(EBike.Resources.AssistName_ECO);
+			option.Add(EBike.Resources.AssistName_Speed);
+			option.Add(EBike.Resources.AssistName_ECO);
 			// if device support setdistance than add to selection
 			if ((svm.RemainingBatteryCapacity != 65535) && (svm.RemainingBatteryCapacity != 0))
 			{
@@ -297,14 +297,14 @@ namespace EBike.Pages
 				{
 					if (svm.ShowSetDistance == true)
 					{
-						LL.Add(EBike.Resources.AssistName_Setdistance);
+						option.Add(EBike.Resources.AssistName_Setdistance);
 					}
 				}
 				else {
-					LL.Add(EBike.Resources.AssistName_Setdistance);
+					option.Add(EBike.Resources.AssistName_Setdistance);
 				}
 			}
-			string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, "Cancel", null, LL.ToArray());
+			string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, "Cancel", null, option.ToArray());
 			if (action != null)
 			{
 				if (action.Equals(EBike.Resources.AssistName_Speed))
@@ -323,20 +323,20 @@ namespace EBike.Pages
 		}
 		async void TapLabelTPicker_Tapped(object sender, EventArgs e)
 		{
-			var LL = new List<string>();
+			var option = new List<string>();
 			var svm = (this.BindingContext as SettingsViewModel);
-			LL.Add(EBike.Resources.AssistName_Normal);
+			option.Add(EBike.Resources.AssistName_Normal);
 			if (svm.IsTorgue == true)
 			{
-				LL.Add(EBike.Resources.AssistName_Torque);
+				option.Add(EBike.Resources.AssistName_Torque);
 			}
 
 			if ((svm.RemainingBatteryCapacity != 65535) && (svm.RemainingBatteryCapacity != 0))
 			{
-						LL.Add(EBike.Resources.AssistName_Setdistance);
+						option.Add(EBike.Resources.AssistName_Setdistance);
 			}
 
-			string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, EBike.Resources.Button_cancel, null, LL.ToArray());
+			string action = await DisplayActionSheet(EBike.Resources.SelectDrivingMode, EBike.Resources.Button_cancel, null, option.ToArray());
 			if (action != null)
 			{
 				if (action.Equals(EBike.Resources.AssistName_Normal))
@@ -359,7 +359,7 @@ namespace EBike.Pages
 		private void pickerT_SelectedIndexChanged(object sender, EventArgs e)
 		{
 		}
-		private async void Button_Clicked(object sender, EventArgs e)
+		private async void ErrorLog_Tapped(object sender, EventArgs e)
 		{
 			(this.BindingContext as SettingsViewModel).IsFull = false;
 			HistoryPage history = new HistoryPage();
@@ -367,16 +367,16 @@ namespace EBike.Pages
 		}
 		private async void TapLabelresettrip_Tapped(object sender, EventArgs e)
 		{
-			var LL = new List<string>();
+			var option = new List<string>();
 			var svm = (this.BindingContext as SettingsViewModel);
-			LL.Add(EBike.Resources.ResetTrip_item1);
-			LL.Add(EBike.Resources.ResetTrip_item2);
-			LL.Add(EBike.Resources.ResetTrip_item3);
-			LL.Add(EBike.Resources.ResetTrip_item4);
-			LL.Add(EBike.Resources.ResetTrip_item5);
-			LL.Add(EBike.Resources.ResetTrip_item6);
-			LL.Add(EBike.Resources.ResetTrip_item7);
-			string action = await DisplayActionSheet(EBike.Resources.ResetTrip_title, "Cancel", null, LL.ToArray());
+			option.Add(EBike.Resources.ResetTrip_item1);
+			option.Add(EBike.Resources.ResetTrip_item2);
+			option.Add(EBike.Resources.ResetTrip_item3);
+			option.Add(EBike.Resources.ResetTrip_item4);
+			option.Add(EBike.Resources.ResetTrip_item5);
+			option.Add(EBike.Resources.ResetTrip_item6);
+			option.Add(EBike.Resources.ResetTrip_item7);
+			string action = await DisplayActionSheet(EBike.Resources.ResetTrip_title, "Cancel", null, option.ToArray());
 			if (action != null)
 			{
 				if (action.Equals(EBike.Resources.ResetTrip_item1))

@@ -1102,7 +1102,7 @@ namespace EBike.ViewModels
             settings.AddRecord(BikeSettings);
         }
 
-        public static long PreviewTripTime { get; set; } = 0;
+        public static long PreviousTripTime { get; set; } = 0;
 
         public static long CurrentTripTime { get; set; } = 0;
 
@@ -1135,7 +1135,7 @@ namespace EBike.ViewModels
         }
         public void ResetTimerTrip()
         {
-            PreviewTripTime = 0;
+            PreviousTripTime = 0;
             CurrentTripTime = 0;
             BikeSettings.AverageSpeed = 0;
             BikeSettings.TripTime = 0;
@@ -1209,7 +1209,7 @@ namespace EBike.ViewModels
 
                 Xamarin.Forms.Device.StartTimer(TimeSpan.FromMinutes(1), OnTimerHour);
 
-                PreviewTripTime = (long)BikeSettings.TripTime;
+                PreviousTripTime = (long)BikeSettings.TripTime;
                 starttime = DateTime.Now;
                 endtime = DateTime.Now;
 
@@ -1221,7 +1221,7 @@ namespace EBike.ViewModels
         public void SetPauseTimer(bool value)
         {
             starttime = DateTime.Now;
-            PreviewTripTime = CurrentTripTime;
+            PreviousTripTime = CurrentTripTime;
 
 
             isPauseTimer = value;
@@ -1302,7 +1302,7 @@ namespace EBike.ViewModels
                 if (!(BikeisStop))
                 {
                     endtime = DateTime.Now;
-                    CurrentTripTime = (long)(endtime.Subtract(starttime).TotalSeconds) + PreviewTripTime;
+                    CurrentTripTime = (long)(endtime.Subtract(starttime).TotalSeconds) + PreviousTripTime;
                     BikeSettings.TripTime = CurrentTripTime;
 
                 }
@@ -1650,18 +1650,18 @@ namespace EBike.ViewModels
 
         public void OffAutoLight()
         {
-            var setter = DependencyService.Get<ILightSensor>();
-            if (setter != null)
-                setter.Stop();
+            var lightSensor = DependencyService.Get<ILightSensor>();
+            if (lightSensor != null)
+                lightSensor.Stop();
 
         }
         static int countauto = 0;
         public void AutoLight(bool restore)
         {
-            var setter = DependencyService.Get<ILightSensor>();
-            if (setter != null)
+            var lightSensor = DependencyService.Get<ILightSensor>();
+            if (lightSensor != null)
             {
-                setter.SensorValueChanged += (s, a) =>
+                lightSensor.SensorValueChanged += (s, a) =>
                   {
                       if (BikeSettings.AutoLight)
                       {
@@ -1689,7 +1689,7 @@ namespace EBike.ViewModels
                           }
                       }
                   };
-                setter.Start();
+                lightSensor.Start();
             }
         }
         #endregion
@@ -1789,8 +1789,8 @@ namespace EBike.ViewModels
                     if (Km_Counter > 10)
                         Km_Counter = 10;
 
-                    var s = prevRemainingBatteryCapacity - BikeServices.serviceBtoMModel.RemainingBatteryCapacity;
-                    BikeSettings.RemainingcapacityArrayFactors[indexRC] = s > 0.001f ? s : 0.25;
+                    var consumedCapacity = prevRemainingBatteryCapacity - BikeServices.serviceBtoMModel.RemainingBatteryCapacity;
+                    BikeSettings.RemainingcapacityArrayFactors[indexRC] = consumedCapacity > 0.001f ? consumedCapacity : 0.25;
                     BikeSettings.TimeRemainingcapacityArrayFactors[indexRC++] = DeltaTime1km;
                     DeltaTime1km = 0;
 
@@ -1829,15 +1829,15 @@ namespace EBike.ViewModels
 
                         if (currentresult >= 100)
                             currentresult = 100;
-                        var cS = BikeServices.serviceBtoMModel.BatterySOC;
-                        if (cS < 10)
+                        var batterySoc = BikeServices.serviceBtoMModel.BatterySOC;
+                        if (batterySoc < 10)
                         {
-                            if (currentresult >= (cS * 10))
+                            if (currentresult >= (batterySoc * 10))
                             {
-                                if (cS <= 2)
+                                if (batterySoc <= 2)
                                     currentresult = 20;
                                 else
-                                    currentresult = cS * 10;
+                                    currentresult = batterySoc * 10;
                             }
                         }
 
@@ -1855,13 +1855,13 @@ namespace EBike.ViewModels
 
                     if (BikeServices.serviceBtoMModel.AssistLevelSpeed != 0)
                     {
-                        var value = BikeServices.serviceBtoMModel.WheelSizeM;
-                        var value1 = (float)BikeSettings.AverageSpeed;
-                        float value2 = 0;
-                        if (value1 > 0)
-                            value2 = value / value1 * 3.6f;
-                        if (value2 > 0)
-                            AverageSpeedCorrectkm = (value2 * 100f / BikeServices.serviceBtoMModel.AssistLevelSpeed);
+                        var wheelSizeM = BikeServices.serviceBtoMModel.WheelSizeM;
+                        var averageSpeed = (float)BikeSettings.AverageSpeed;
+                        float wheelTurnTime = 0;
+                        if (averageSpeed > 0)
+                            wheelTurnTime = wheelSizeM / averageSpeed * 3.6f;
+                        if (wheelTurnTime > 0)
+                            AverageSpeedCorrectkm = (wheelTurnTime * 100f / BikeServices.serviceBtoMModel.AssistLevelSpeed);
                         else
                             AverageSpeedCorrectkm = 0;
                     }

@@ -265,18 +265,18 @@ namespace EBike.ViewModels
       {
         Guid[] guid = { Guid.Parse("00010001-0000-1000-8000-AF83A6E0CF4D") };
 
-        var sist = adapter.GetSystemConnectedOrPairedDevices(guid);
+        var pairedDevices = adapter.GetSystemConnectedOrPairedDevices(guid);
 
-        if (sist != null)
+        if (pairedDevices != null)
         {
-          if (sist.Count > 0)
+          if (pairedDevices.Count > 0)
           {
             // Update app list status according to system status
             for (int i = 0; i < savedDevices.Count; i++)
             {
               try
               {
-                var dev = sist.First(d => d.Id.Equals(savedDevices[i].Guid));
+                var dev = pairedDevices.First(d => d.Id.Equals(savedDevices[i].Guid));
                 if (dev != null)
                 {
                   savedDevices[i].IsNotPairing = false;

@@ -40,7 +40,7 @@ namespace EBike.ViewModels
 		private float rightTap = 1.0f;
 
 		private volatile int AssistLevelDontUpdate = 0;
-		private volatile bool bAssistLevelDontUpdate = true;
+		private volatile bool bAssistLevelUpdate = true;
 
 		bool isLampOper = false;
 		int stateLamp = 0;
@@ -49,7 +49,7 @@ namespace EBike.ViewModels
 		bool blampState = false;
 		Color lampforeground = Color.FromRgb(173,213,176);
 		Color lampborder = Color.FromRgb(173, 213, 176);
-		bool lampState = false;
+		bool isLampOn = false;
 		bool lampAuto = false;
 		int assistLevelLocal;
 
@@ -90,7 +90,7 @@ namespace EBike.ViewModels
             }
             else
             {
-                PreviewTripTime = (long)BikeSettings.TripTime;
+                PreviousTripTime = (long)BikeSettings.TripTime;
                 CurrentTripTime = (long)BikeSettings.TripTime;
             }
 
@@ -130,7 +130,7 @@ namespace EBike.ViewModels
 					{
 						if (!IsSetDistance)
 						{
-							if (bAssistLevelDontUpdate)
+							if (bAssistLevelUpdate)
 							{
 								switch (BikeServices.serviceBtoMModel.BikeMode)
 								{
@@ -280,12 +280,12 @@ namespace EBike.ViewModels
 					}
 				}
 
-				if (!bAssistLevelDontUpdate)
+				if (!bAssistLevelUpdate)
 				{
 					AssistLevelDontUpdate--;
 					if (AssistLevelDontUpdate == 0)
 					{
-						bAssistLevelDontUpdate = true;
+						bAssistLevelUpdate = true;
 						switch (BikeServices.serviceBtoMModel.BikeMode)
 						{
 							case 1:
@@ -669,7 +669,7 @@ namespace EBike.ViewModels
 				{
 					if (AssistLevelLocal < (5))
 					{
-						bAssistLevelDontUpdate = false;
+						bAssistLevelUpdate = false;
 						AssistLevelDontUpdate = 5;
 						AssistLevelLocal++;
 
@@ -736,7 +736,7 @@ namespace EBike.ViewModels
 				{
 					if (AssistLevelLocal > 0)
 					{
-						bAssistLevelDontUpdate = false;
+						bAssistLevelUpdate = false;
 						AssistLevelDontUpdate = 5;
 						AssistLevelLocal--;
 
@@ -924,10 +924,10 @@ namespace EBike.ViewModels
 
 		public bool IsLampOn
 		{
-			get => lampState;
+			get => isLampOn;
 			set
 			{
-				lampState = value;
+				isLampOn = value;
 				RaiseProperty("IsLampOn");
 			}
 		}
@@ -971,32 +971,32 @@ namespace EBike.ViewModels
 			{
 				if((BikeSettings.SetDistance>0)&&(RemainingDistance>0))
                 {
-					double mm = (100.0*(RemainingDistance * 0.9f)) / BikeSettings.SetDistance;
-					if(mm>100)						
+					double rangeAssistLevel = (100.0*(RemainingDistance * 0.9f)) / BikeSettings.SetDistance;
+					if(rangeAssistLevel>100)						
 						await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)100 });
 					else
-						await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)mm });
+						await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)rangeAssistLevel });
 
                     double consumption = ((BikeSettings.AverageConsumption* 3600) / BikeSettings.AverageTime);
 					double rem_dist = (RemainingDistance / BikeSettings.SetDistance);
-					double mm1 = 100*((consumption * rem_dist) / MaxCurrentConsumptionForSetDistance);
-					if (mm1 >= 100)
-						mm1 = 100;
-					float mm2 = BikeServices.serviceBtoMModel.BatterySOC;
-					if(mm2<10)
+					double assistLevel = 100*((consumption * rem_dist) / MaxCurrentConsumptionForSetDistance);
+					if (assistLevel >= 100)
+						assistLevel = 100;
+					float batterySoc = BikeServices.serviceBtoMModel.BatterySOC;
+					if(batterySoc<10)
                     {
-						if ( mm1< (mm2*10))
-							mm1 = mm1;
-						else if (mm2 <= 2)
-							mm1 = 20;
+						if ( assistLevel< (batterySoc*10))
+							assistLevel = assistLevel;
+						else if (batterySoc <= 2)
+							assistLevel = 20;
 						else
-							mm1 = (mm2 * 10);
+							assistLevel = (batterySoc * 10);
 
 					}
 						
 
-					BikeSettings.AssistLevel = (byte)mm1;
-					await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)mm1 });
+					BikeSettings.AssistLevel = (byte)assistLevel;
+					await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)assistLevel });
 
 				}
 
@@ -1074,17 +1074,17 @@ namespace EBike.ViewModels
 		{
 			get
 			{
-				string Speedkm = strProgressSpeed.Replace(",", ".");
-				string Speedkm1 = Speedkm.Substring(0, Speedkm.IndexOf("."));
-				string Speedkm2 = Speedkm.Substring(Speedkm.IndexOf("."), 2);
+				string speedText = strProgressSpeed.Replace(",", ".");
+				string speedWhole = speedText.Substring(0, speedText.IndexOf("."));
+				string speedDecimals = speedText.Substring(speedText.IndexOf("."), 2);
 
 				RaiseProperty("SpeedUnit");
 
 				return new FormattedString
 				{
 					Spans = {
-						new Span{ Text=Speedkm1, FontSize=FontMainBigSpeed, FontFamily="AvenirThin" },
-						new Span{ Text=Speedkm2, FontSize=FontMainSmallSpeed, FontFamily="AvenirThin"}
+						new Span{ Text=speedWhole, FontSize=FontMainBigSpeed, FontFamily="AvenirThin" },
+						new Span{ Text=speedDecimals, FontSize=FontMainSmallSpeed, FontFamily="AvenirThin"}
 					}
 				};
 			}
@@ -1143,9 +1143,9 @@ namespace EBike.ViewModels
 		{
 			byte Status = (byte)BikeServices.serviceBtoMModel.ControllerStatus;
 
-			int x = BikeServices.serviceBtoMModel.ErrorCode;
+			int errorCode = BikeServices.serviceBtoMModel.ErrorCode;
 
-			ErrorText = Resources.Main_Errorcode + BikeServices.serviceBtoMModel.ErrorCode.ToString() + ": " + Resources.ResourceManager.GetString(cLastErrorCode.SLastErrorCodeResources[x]);
+			ErrorText = Resources.Main_Errorcode + BikeServices.serviceBtoMModel.ErrorCode.ToString() + ": " + Resources.ResourceManager.GetString(cLastErrorCode.SLastErrorCodeResources[errorCode]);
 
 			RaiseProperty("IsDisplayError");
 			RaiseProperty("IsControllerError");

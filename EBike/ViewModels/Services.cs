@@ -43,9 +43,9 @@ namespace EBike.ViewModels
 
         Stopwatch timer = new Stopwatch();
 
-        public Services(IService service1, IService service2) {
-            ServiceBtoM = service1;
-            ServiceMtoB = service2;
+        public Services(IService serviceBtoM, IService serviceMtoB) {
+            ServiceBtoM = serviceBtoM;
+            ServiceMtoB = serviceMtoB;
         }
 
         public Services(Device device) {

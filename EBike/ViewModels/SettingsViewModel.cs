@@ -395,7 +395,7 @@ namespace EBike.ViewModels
                 if (IsSpeedOrEco == false)
                     return;
                 itempiBikeMode = value;
-                int tempint = 0;
+                int selectedMode = 0;
                 switch (BikeModeType)
                 {
                     case (int)EnumBikeMode.BikeModeSport:
@@ -403,10 +403,10 @@ namespace EBike.ViewModels
                     case (int)EnumBikeMode.BikeModeSpeed:
                     case (int)EnumBikeMode.BikeModeECO:
                     case (int)EnumBikeMode.BikeModeStandard:
-                        tempint = value + 1;
-                        if (tempint == 3)
+                        selectedMode = value + 1;
+                        if (selectedMode == 3)
                         {
-                            tempint = 4;
+                            selectedMode = 4;
                             IsSetDistance = true;
                         }
                         else
@@ -414,8 +414,8 @@ namespace EBike.ViewModels
                         break;
                     case (int)EnumBikeMode.BikeModeLight:
                     case (int)EnumBikeMode.BikeModeEcoOff:
-                        tempint = value + 3;
-                        if (tempint == 4)
+                        selectedMode = value + 3;
+                        if (selectedMode == 4)
                         {
                             IsSetDistance = true;
                         }
@@ -423,7 +423,7 @@ namespace EBike.ViewModels
                             IsSetDistance = false;
                         break;
                 }
-                switch (tempint)
+                switch (selectedMode)
                 {
                     case 1:
                         sBikeMode = Resources.AssistName_Speed;
@@ -778,18 +778,18 @@ namespace EBike.ViewModels
         {
             get
             {
-                int temp = BikeServices.serviceBtoMModel.BatterySOH;
-                if (temp == 255)
+                int soh = BikeServices.serviceBtoMModel.BatterySOH;
+                if (soh == 255)
                 {
                     BatterySOHUnitsVisible = false;
                     return "N/A";
                 }
-                if (temp > 100)
+                if (soh > 100)
                 {
                     BatterySOHUnitsVisible = false;
                     return "N/A";
                 }
-                if (temp >= 70 && temp <= 100)
+                if (soh >= 70 && soh <= 100)
                 {
                     BatterySOHUnitsVisible = false;
                     return "OK";
@@ -797,7 +797,7 @@ namespace EBike.ViewModels
                 else
                 {
                     BatterySOHUnitsVisible = true;
-                    return temp.ToString();
+                    return soh.ToString();
                 }
             }
         }
