@@ -27,10 +27,10 @@ namespace EBike.Helpers
     // Values of BaseViewModel.BikeModeType for the dashboard
     public enum BikeModeType
     {
-        Speed = 1,
-        Eco = 2,
-        Torque = 4,
-        Distance = 18
+        Speed = Constants.BikeMode.SPEED,
+        Eco = Constants.BikeMode.POWER,
+        Torque = Constants.BikeMode.TORQUE,
+        Distance = Constants.BikeMode.SETDISTANCE_POWER
     }
 
     // Picker index of a mode: Speed/Eco/Set distance, or Normal/Torque/Set distance

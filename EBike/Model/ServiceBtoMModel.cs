@@ -55,10 +55,10 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[0].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.ControllerStatus].Result)
                 {
-                    controllerStatus.Value = listBtoM[0].Value[0];
-                    return listBtoM[0].Value[0];
+                    controllerStatus.Value = listBtoM[(int)CharacteristicsBtoM.ControllerStatus].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.ControllerStatus].Value[0];
                 }
                 controllerStatus.Value = 0;
                 return 0;
@@ -75,9 +75,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[1].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.BatterySOC].Result)
                 {
-                    return listBtoM[1].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.BatterySOC].Value[0];
                 }
                 return 0;
             }
@@ -88,9 +88,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[2].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.CurrentConsumption].Result)
                 {
-                    return listBtoM[2].Value[0] / 10.0f;
+                    return listBtoM[(int)CharacteristicsBtoM.CurrentConsumption].Value[0] / 10.0f;
                 }
                 return 255.0f;
             }
@@ -101,27 +101,27 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[3].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.Speed].Result)
                 {
-                    if (listBtoM[3].Value.Length < 2)
+                    if (listBtoM[(int)CharacteristicsBtoM.Speed].Value.Length < 2)
                     {
                         AverageSpeed = 0;
                         return 0;
                     }
 
-                    if ((listBtoM[3].Value[0] == 0xFF) && (listBtoM[3].Value[1] == 0xFF))
+                    if ((listBtoM[(int)CharacteristicsBtoM.Speed].Value[0] == 0xFF) && (listBtoM[(int)CharacteristicsBtoM.Speed].Value[1] == 0xFF))
                     {
                         AverageSpeed = 0;
                         return 0;
                     }
 
-                    if ((listBtoM[3].Value[0] == 0x00) && (listBtoM[3].Value[1] == 0x00))
+                    if ((listBtoM[(int)CharacteristicsBtoM.Speed].Value[0] == 0x00) && (listBtoM[(int)CharacteristicsBtoM.Speed].Value[1] == 0x00))
                     {
                         AverageSpeed = 0;
                         return 0;
                     }
 
-                    uint sp = (uint)((listBtoM[3].Value[1] << 8) + listBtoM[3].Value[0]);
+                    uint sp = (uint)((listBtoM[(int)CharacteristicsBtoM.Speed].Value[1] << 8) + listBtoM[(int)CharacteristicsBtoM.Speed].Value[0]);
 
                     if (sp > 49999) sp = 0;
                     if (sp > 0) MaxSpeed = sp / 10.0f;
@@ -207,9 +207,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[4].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.BikeMode].Result)
                 {
-                    return listBtoM[4].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.BikeMode].Value[0];
                 }
                 return 20;
             }
@@ -218,9 +218,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[18].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.Torque].Result)
                 {
-                    return listBtoM[18].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.Torque].Value[0];
                 }
                 return 0;
             }
@@ -231,9 +231,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[5].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.Throttle].Result)
                 {
-                    return listBtoM[5].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.Throttle].Value[0];
                 }
                 return 0;
             }
@@ -244,10 +244,10 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[6].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.DisplayStatus].Result)
                 {
-                    displayStatus.Value = listBtoM[6].Value[0];
-                    return listBtoM[6].Value[0];
+                    displayStatus.Value = listBtoM[(int)CharacteristicsBtoM.DisplayStatus].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.DisplayStatus].Value[0];
                 }
                 displayStatus.Value = 0;
                 return 0;
@@ -264,10 +264,10 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[7].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.WheelSize].Result)
                 {
-                    if ((listBtoM[7].Value[0] == 0) || (listBtoM[7].Value[0] == 255)) return 218;
-                    return listBtoM[7].Value[0];
+                    if ((listBtoM[(int)CharacteristicsBtoM.WheelSize].Value[0] == 0) || (listBtoM[(int)CharacteristicsBtoM.WheelSize].Value[0] == 255)) return 218;
+                    return listBtoM[(int)CharacteristicsBtoM.WheelSize].Value[0];
                 }
                 return 218;
             }
@@ -278,12 +278,12 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[8].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Result)
                 {
-                    if ((listBtoM[8].Value[0] == 255) && (listBtoM[8].Value[1] == 255)) return 65535;
-                    if ((listBtoM[8].Value[0] == 0) && (listBtoM[8].Value[1] == 0)) return 0;
+                    if ((listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[0] == 255) && (listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[1] == 255)) return 65535;
+                    if ((listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[0] == 0) && (listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[1] == 0)) return 0;
 
-                    return (float)Math.Round(((listBtoM[8].Value[1] << 8) + listBtoM[8].Value[0]) / 1000.0f, 3);
+                    return (float)Math.Round(((listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[1] << 8) + listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[0]) / 1000.0f, 3);
                 }
                 return 65535;
             }
@@ -293,11 +293,11 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[8].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Result)
                 {
-                    if ((listBtoM[8].Value[0] == 255) && (listBtoM[8].Value[1] == 255)) return 65535;
+                    if ((listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[0] == 255) && (listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[1] == 255)) return 65535;
 
-                    return (ushort)((listBtoM[8].Value[1] << 8) + listBtoM[8].Value[0]);
+                    return (ushort)((listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[1] << 8) + listBtoM[(int)CharacteristicsBtoM.RemainingBatteryCapacity].Value[0]);
                 }
                 return 65535;
             }
@@ -308,9 +308,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[9].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.BatterySOH].Result)
                 {
-                    return listBtoM[9].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.BatterySOH].Value[0];
                 }
                 return 0;
             }
@@ -321,9 +321,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[10].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.Cadencevalue].Result)
                 {
-                    return listBtoM[10].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.Cadencevalue].Value[0];
                 }
                 return 255;
             }
@@ -334,9 +334,9 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[11].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.Torquevalue].Result)
                 {
-                    return listBtoM[11].Value[0];
+                    return listBtoM[(int)CharacteristicsBtoM.Torquevalue].Value[0];
                 }
                 return 255;
             }
@@ -347,10 +347,10 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[12].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.AssistLevelSpeed].Result)
                 {
-                    if (listBtoM[12].Value[0] == 255) return 0;
-                    return listBtoM[12].Value[0];
+                    if (listBtoM[(int)CharacteristicsBtoM.AssistLevelSpeed].Value[0] == 255) return 0;
+                    return listBtoM[(int)CharacteristicsBtoM.AssistLevelSpeed].Value[0];
                 }
                 return 0;
             }
@@ -361,10 +361,10 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[13].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.AssistLevelCurrent].Result)
                 {
-                    if (listBtoM[13].Value[0] == 255) return 0;
-                    return listBtoM[13].Value[0];
+                    if (listBtoM[(int)CharacteristicsBtoM.AssistLevelCurrent].Value[0] == 255) return 0;
+                    return listBtoM[(int)CharacteristicsBtoM.AssistLevelCurrent].Value[0];
                 }
                 return 0;
             }
@@ -375,10 +375,10 @@ namespace EBike.Model
         {
             get
             {
-                if (listBtoM[14].Result)
+                if (listBtoM[(int)CharacteristicsBtoM.FWversion].Result)
                 {
-                    if (listBtoM[14].Value[0] == 255) return "N/A";
-                    return String.Format("{0}", listBtoM[14].Value[0]);
+                    if (listBtoM[(int)CharacteristicsBtoM.FWversion].Value[0] == 255) return "N/A";
+                    return String.Format("{0}", listBtoM[(int)CharacteristicsBtoM.FWversion].Value[0]);
                 }
                 return "N/A";
             }

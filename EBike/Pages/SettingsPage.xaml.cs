@@ -7,6 +7,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Mvvmicro;
 using EBike.Controls;
+using EBike.Helpers;
 using EBike.Singletons;
 
 namespace EBike.Pages
@@ -309,15 +310,15 @@ namespace EBike.Pages
 			{
 				if (action.Equals(EBike.Resources.AssistName_Speed))
 				{
-					svm.iBikeMode = 0;
+					svm.iBikeMode = (int)BikeMode.Speed;
 				}
 				if (action.Equals(EBike.Resources.AssistName_ECO))
 				{
-					svm.iBikeMode = 1;
+					svm.iBikeMode = (int)BikeMode.Eco;
 				}
 				if (action.Equals(EBike.Resources.AssistName_Setdistance))
 				{
-					svm.iBikeMode = 2;
+					svm.iBikeMode = (int)BikeMode.Distance;
 				}
 			}
 		}
@@ -341,15 +342,15 @@ namespace EBike.Pages
 			{
 				if (action.Equals(EBike.Resources.AssistName_Normal))
 				{
-					svm.iiBikeMode = 0;
+					svm.iiBikeMode = (int)BikeMode.Normal;
 				}
 				if (action.Equals(EBike.Resources.AssistName_Torque))
 				{
-					svm.iiBikeMode = 1;
+					svm.iiBikeMode = (int)BikeMode.Torque;
 				}
 				if (action.Equals(EBike.Resources.AssistName_Setdistance))
 				{
-					svm.iiBikeMode = 2;
+					svm.iiBikeMode = (int)BikeMode.Distance;
 				}
 			}
 		}

@@ -17,6 +17,7 @@ using EBike;
 using EBike.Controls;
 using EBike.Services;
 using EBike.Model;
+using EBike.Helpers;
 using LocalResources = EBike.Resources;
 using static Xamarin.Essentials.Permissions;
 using Xamarin.Essentials;
@@ -1003,7 +1004,7 @@ namespace EBike.ViewModels
         {
             get
             {
-                isSpeedOrEco = !(BikeServices.serviceBtoMModel.BikeMode == 3 || BikeServices.serviceBtoMModel.BikeMode == 4);
+                isSpeedOrEco = !(BikeServices.serviceBtoMModel.BikeMode == (int)Constants.BikeMode.NORMAL || BikeServices.serviceBtoMModel.BikeMode == (int)Constants.BikeMode.TORQUE);
                 return BikeServices.serviceBtoMModel.BikeMode | (IsSetDistance ? 16 : 0);
             }
         }
@@ -1172,12 +1173,12 @@ namespace EBike.ViewModels
             DeltaTime100m = 0;
             var newtime = DateTime.Now;
 
-            if (BikeServices.serviceBtoMModel.listBtoM[3].time.Ticks != 0)
+            if (BikeServices.serviceBtoMModel.listBtoM[(int)CharacteristicsBtoM.Speed].time.Ticks != 0)
             {
-                var timespan = newtime.Subtract(BikeServices.serviceBtoMModel.listBtoM[3].time);
-                BikeServices.serviceBtoMModel.listBtoM[3].DeltaTime = timespan.TotalSeconds;
+                var timespan = newtime.Subtract(BikeServices.serviceBtoMModel.listBtoM[(int)CharacteristicsBtoM.Speed].time);
+                BikeServices.serviceBtoMModel.listBtoM[(int)CharacteristicsBtoM.Speed].DeltaTime = timespan.TotalSeconds;
             }
-            BikeServices.serviceBtoMModel.listBtoM[3].time = DateTime.Now;
+            BikeServices.serviceBtoMModel.listBtoM[(int)CharacteristicsBtoM.Speed].time = DateTime.Now;
 
             SaveSettings();
         }
@@ -1431,8 +1432,8 @@ namespace EBike.ViewModels
                 {
                     if (!BikeSettings.AutoLight)
                     {
-                        await SetCharacteristicMtoB(6, BikeSettings.StateLight ? new Byte[] { 0x01 } : new Byte[] { 0x00 });
-                        await SetCharacteristicMtoB(6, BikeSettings.StateLight ? new Byte[] { 0x01 } : new Byte[] { 0x00 });
+                        await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.LAMPMODE, BikeSettings.StateLight ? new Byte[] { 0x01 } : new Byte[] { 0x00 });
+                        await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.LAMPMODE, BikeSettings.StateLight ? new Byte[] { 0x01 } : new Byte[] { 0x00 });
 
 
 
@@ -1440,10 +1441,10 @@ namespace EBike.ViewModels
 
                     switch (BikeSettings.BikeMode)
                     {
-                        case 1:
+                        case (int)Constants.BikeMode.SPEED:
                             await SetSpeeedMode(true);
                             break;
-                        case 2:
+                        case (int)Constants.BikeMode.POWER:
                             {
                                 if (IsSetDistance)
                                 {
@@ -1453,7 +1454,7 @@ namespace EBike.ViewModels
                                     }
                                     else
                                     {
-                                        await SetCharacteristicMtoB(8, new Byte[] { 100 });
+                                        await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new Byte[] { 100 });
                                     }
                                 }
                                 else
@@ -1462,7 +1463,7 @@ namespace EBike.ViewModels
                                 }
                             }
                             break;
-                        case 3:
+                        case (int)Constants.BikeMode.NORMAL:
                             {
                                 if (IsSetDistance)
                                 {
@@ -1474,7 +1475,7 @@ namespace EBike.ViewModels
                                 }
                             }
                             break;
-                        case 4:
+                        case (int)Constants.BikeMode.TORQUE:
                             await SetTorque(true);
                             break;
 
@@ -1490,11 +1491,11 @@ namespace EBike.ViewModels
 
                         await BikeServices.GetCharacteristicBtoM_single(i);
 
-                        if (i == 3)
+                        if (i == (int)CharacteristicsBtoM.Speed)
                         {
                             AverageCalculate();
                         }
-                        if (i == 8)
+                        if (i == (int)CharacteristicsBtoM.RemainingBatteryCapacity)
                         {
                             AverageCalculate30s();
                         }
@@ -1519,13 +1520,13 @@ namespace EBike.ViewModels
 
         public async Task SetSetDistance(bool setvalue)
         {
-            if (await SetBikeMode(0x02))
+            if (await SetBikeMode((byte)Constants.BikeMode.POWER))
             {
                 await SetAssistLevelSpeed(100);
 
             }
             if (setvalue)
-                await SetCharacteristicMtoB(0x09, new byte[] { BikeSettings.AssistLevel });
+                await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { BikeSettings.AssistLevel });
             if (BikeSettings.SetDistance == -1)
             {
                 BikeSettings.SetDistance = RemainingDistance;
@@ -1536,7 +1537,7 @@ namespace EBike.ViewModels
 
         public async Task SetSpeeedMode(bool setvalue)
         {
-            if (await SetBikeMode(0x01))
+            if (await SetBikeMode((byte)Constants.BikeMode.SPEED))
             {
                 if (await SetAssistLevelCurrent(100))
                     await SetAssistLevelSpeed(60);
@@ -1544,13 +1545,13 @@ namespace EBike.ViewModels
             if (setvalue)
             {
                 await Task.Delay(200);
-                await SetCharacteristicMtoB(0x08, new byte[] { BikeSettings.AssistLevel });
+                await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { BikeSettings.AssistLevel });
             }
         }
 
         public async Task SetEcoMode(bool setvalue)
         {
-            if (await SetBikeMode(0x02))
+            if (await SetBikeMode((byte)Constants.BikeMode.POWER))
             {
                 if (await SetAssistLevelSpeed(100))
                     await SetAssistLevelCurrent(15);
@@ -1558,13 +1559,13 @@ namespace EBike.ViewModels
             if (setvalue)
             {
                 await Task.Delay(200);
-                await SetCharacteristicMtoB(0x09, new byte[] { BikeSettings.AssistLevel });
+                await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { BikeSettings.AssistLevel });
             }
         }
 
         public async Task SetNormal(bool setvalue)
         {
-            if (await SetBikeMode(0x03))
+            if (await SetBikeMode((byte)Constants.BikeMode.NORMAL))
             {
                 if (await SetAssistLevelSpeed(100))
                     await SetAssistLevelCurrent(15);
@@ -1572,12 +1573,12 @@ namespace EBike.ViewModels
             if (setvalue)
             {
                 await Task.Delay(200);
-                await SetCharacteristicMtoB(0x09, new byte[] { BikeSettings.AssistLevel });
+                await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { BikeSettings.AssistLevel });
             }
         }
         public async Task SetTorque(bool setvalue)
         {
-            if (await SetBikeMode(0x04))
+            if (await SetBikeMode((byte)Constants.BikeMode.TORQUE))
             {
                 if (await SetAssistLevelCurrent(100))
                     await SetAssistLevelSpeed(15);
@@ -1585,13 +1586,13 @@ namespace EBike.ViewModels
             if (setvalue)
             {
                 await Task.Delay(200);
-                await SetCharacteristicMtoB(0x08, new byte[] { BikeSettings.AssistLevel });
+                await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { BikeSettings.AssistLevel });
             }
         }
 
         public async Task SetNormalSetDistance()
         {
-            if (await SetBikeMode(0x03))
+            if (await SetBikeMode((byte)Constants.BikeMode.NORMAL))
             {
                 await SetAssistLevelSpeed(100);
             }
@@ -1670,7 +1671,7 @@ namespace EBike.ViewModels
                               if (countauto == 20)
                               {
                                   if (BikeServices.serviceBtoMModel.LigthStatus == 0)
-                                      SetCharacteristicMtoB(6, new Byte[] { 0x01 });
+                                      SetCharacteristicMtoB((int)BTOM_KEYS_DATA.LAMPMODE, new Byte[] { 0x01 });
                                   countauto = 0;
                               }
                               else
@@ -1681,7 +1682,7 @@ namespace EBike.ViewModels
                               if (countauto == 20)
                               {
                                   if (BikeServices.serviceBtoMModel.LigthStatus == 1)
-                                      SetCharacteristicMtoB(6, new Byte[] { 0x00 });
+                                      SetCharacteristicMtoB((int)BTOM_KEYS_DATA.LAMPMODE, new Byte[] { 0x00 });
                                   countauto = 0;
                               }
                               else
@@ -1734,7 +1735,7 @@ namespace EBike.ViewModels
             }
             if (isFirst)
             {
-                if (BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw == 0 || BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw == 65535)
+                if (BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw == 0 || BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw == UInt16.MaxValue)
                     isFirst = true;
                 else
                 {
@@ -1774,15 +1775,15 @@ namespace EBike.ViewModels
                     TripWasReset = false;
                 }
                 Minutes = 0;
-                Distance = BikeServices.serviceBtoMModel.listBtoM[3].DeltaTime / ((float)speed / 10000) * BikeServices.serviceBtoMModel.WheelSizeM;
+                Distance = BikeServices.serviceBtoMModel.listBtoM[(int)CharacteristicsBtoM.Speed].DeltaTime / ((float)speed / 10000) * BikeServices.serviceBtoMModel.WheelSizeM;
 
                 
                 Distance100m += Distance;
                 oneKmRC += Distance;
-                DeltaTime100m += BikeServices.serviceBtoMModel.listBtoM[3].DeltaTime;
-                DeltaTime1km += BikeServices.serviceBtoMModel.listBtoM[3].DeltaTime;
+                DeltaTime100m += BikeServices.serviceBtoMModel.listBtoM[(int)CharacteristicsBtoM.Speed].DeltaTime;
+                DeltaTime1km += BikeServices.serviceBtoMModel.listBtoM[(int)CharacteristicsBtoM.Speed].DeltaTime;
 
-                if ((oneKmRC >= 1000) && (BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw != 0 && BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw != 65535))
+                if ((oneKmRC >= 1000) && (BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw != 0 && BikeServices.serviceBtoMModel.RemainingBatteryCapacityRaw != UInt16.MaxValue))
                 {
                     if (Km_Counter < 10)
                         Km_Counter++;
@@ -1842,7 +1843,7 @@ namespace EBike.ViewModels
                         }
 
                         BikeSettings.AssistLevel = (byte)currentresult;
-                        SetCharacteristicMtoB(0x09, new byte[] { (byte)currentresult });
+                        SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { (byte)currentresult });
                         prevAssistLevelCurrentToSurvive = currentresult;
                         
                     }
@@ -1979,10 +1980,10 @@ namespace EBike.ViewModels
 
                 for (int num = 0; num < 5; num++)
                 {
-                    result = await BikeServices.SetCharacteristicMtoB(8, new byte[] { value });
+                    result = await BikeServices.SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { value });
                     if (!result) break;
                     await Task.Delay(200);
-                    result = await BikeServices.GetCharacteristicBtoM(12);
+                    result = await BikeServices.GetCharacteristicBtoM((int)CharacteristicsBtoM.AssistLevelSpeed);
                     if (!result) break;
                     if (BikeServices.Characteristics_BtoM[12].Value[0] == value)
                     {
@@ -2009,10 +2010,10 @@ namespace EBike.ViewModels
             {
                 for (int num = 0; num < 5; num++)
                 {
-                    result = await BikeServices.SetCharacteristicMtoB(9, new byte[] { value });
+                    result = await BikeServices.SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { value });
                     if (!result) break;
                     await Task.Delay(200);
-                    result = await BikeServices.GetCharacteristicBtoM(13);
+                    result = await BikeServices.GetCharacteristicBtoM((int)CharacteristicsBtoM.AssistLevelCurrent);
                     if (!result) break;
                     if (BikeServices.Characteristics_BtoM[13].Value[0] == value)
                     {
@@ -2043,7 +2044,7 @@ namespace EBike.ViewModels
                     result = await BikeServices.SetCharacteristicMtoB(0, new byte[] { value });
                     if (!result) break;
                     await Task.Delay(300);
-                    result = await BikeServices.GetCharacteristicBtoM(4);
+                    result = await BikeServices.GetCharacteristicBtoM((int)CharacteristicsBtoM.BikeMode);
                     if (!result) break;
                     if (BikeServices.Characteristics_BtoM[4].Value[0] == value) { result = true; break; }
                     result = false;

@@ -134,25 +134,25 @@ namespace EBike.ViewModels
 							{
 								switch (BikeServices.serviceBtoMModel.BikeMode)
 								{
-									case 1:
+									case (int)Constants.BikeMode.SPEED:
 									   if(!IsRestoring)
 											BikeSettings.AssistLevel = (byte)BikeServices.serviceBtoMModel.AssistLevelSpeed;
 
 										AssistLevelLocal = GetAssistLevelSpeed();
 										break;
-									case 4:
+									case (int)Constants.BikeMode.TORQUE:
 										if (!IsRestoring)
 											BikeSettings.AssistLevel = (byte)BikeServices.serviceBtoMModel.AssistLevelSpeed;
 
 										AssistLevelLocal = GetAssistLevelTorque();
 										break;
-									case 2:
+									case (int)Constants.BikeMode.POWER:
 										if (!IsRestoring)
 											BikeSettings.AssistLevel = (byte)BikeServices.serviceBtoMModel.AssistLevelCurrent;
 
 										AssistLevelLocal = GetAssistLevelCurrent();
 										break;
-									case 3:
+									case (int)Constants.BikeMode.NORMAL:
 										if (!IsRestoring)
 											BikeSettings.AssistLevel = (byte)BikeServices.serviceBtoMModel.AssistLevelCurrent;
 
@@ -288,16 +288,16 @@ namespace EBike.ViewModels
 						bAssistLevelUpdate = true;
 						switch (BikeServices.serviceBtoMModel.BikeMode)
 						{
-							case 1:
+							case (int)Constants.BikeMode.SPEED:
 								AssistLevelLocal = GetAssistLevelSpeed();
 								break;
-							case 4:
+							case (int)Constants.BikeMode.TORQUE:
 								AssistLevelLocal = GetAssistLevelTorque();
 								break;
-							case 2:
+							case (int)Constants.BikeMode.POWER:
 								AssistLevelLocal = GetAssistLevelCurrent();
 								break;
-							case 3:
+							case (int)Constants.BikeMode.NORMAL:
 								AssistLevelLocal = GetAssistLevelNormal();
 								break;
 						}
@@ -340,17 +340,17 @@ namespace EBike.ViewModels
 				switch (BikeModeType)
 				{
 					case (int)Constants.BikeMode.SPEED:
-						itempiBikeMode = 0;
-						return 0;
+						itempiBikeMode = (int)BikeMode.Speed;
+						return (int)BikeMode.Speed;
 					case (int)Constants.BikeMode.POWER:
-						itempiBikeMode = 1;
-						return 1;
+						itempiBikeMode = (int)BikeMode.Eco;
+						return (int)BikeMode.Eco;
 					case (int)Constants.BikeMode.NORMAL:
-						itempiBikeMode = 0;
-						return 0;
+						itempiBikeMode = (int)BikeMode.Normal;
+						return (int)BikeMode.Normal;
 					case (int)Constants.BikeMode.TORQUE:
 						itempiBikeMode = 0;
-						return 1;
+						return (int)BikeMode.Torque;
 				}
 
 				switch (BikeModeType)
@@ -358,8 +358,8 @@ namespace EBike.ViewModels
 					case ((int)Constants.BikeMode.SETDISTANCE_SPEED):
 					case ((int)Constants.BikeMode.SETDISTANCE_POWER):
 					case ((int)Constants.BikeMode.SETDISTANCE_OFF):
-						itempiBikeMode = 2;
-						return 2;
+						itempiBikeMode = (int)BikeMode.Distance;
+						return (int)BikeMode.Distance;
 
 					case ((int)Constants.BikeMode.SETDISTANCE_NORMAL):
 						itempiBikeMode = 1;
@@ -409,17 +409,17 @@ namespace EBike.ViewModels
 					itempiBikeMode = value;
 					switch (itempiBikeMode)
 					{
-						case 0:
+						case (int)BikeMode.Normal:
 							IsSetDistance = false;
 							GlobalAssitName2 = Resources.AssistName_Normal;
 							SetNormal(false);
 							break;
-						case 1:
+						case (int)BikeMode.Torque:
 							IsSetDistance = false;
 							GlobalAssitName2 = Resources.AssistName_Torque;
 							SetTorque(false);
 							break;
-						case 2:
+						case (int)BikeMode.Distance:
 							IsSetDistance = true;
 							GlobalAssitName2 = Resources.AssistName_Setdistance;
 							SetNormalSetDistance();
@@ -613,16 +613,16 @@ namespace EBike.ViewModels
 				{
 					switch (BikeServices.serviceBtoMModel.BikeMode)
 					{
-						case 1:
+						case (int)Constants.BikeMode.SPEED:
 							SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { SetValueOfAssistLevelSpeed(AssistLevelLocal) });
 							break;
-						case 4:
+						case (int)Constants.BikeMode.TORQUE:
 							SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { SetValueOfAssistLevelTorque(AssistLevelLocal) });
 							break;
-						case 2:
+						case (int)Constants.BikeMode.POWER:
 							SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { SetValueOfAssistLevelCurrent(AssistLevelLocal) });
 							break;
-						case 3:
+						case (int)Constants.BikeMode.NORMAL:
 							SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { SetValueOfAssistLevelNormal(AssistLevelLocal) });
 							break;
 					}
@@ -677,22 +677,22 @@ namespace EBike.ViewModels
 
 						switch (BikeServices.serviceBtoMModel.BikeMode)
 						{
-							case 1:
+							case (int)Constants.BikeMode.SPEED:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { SetValueOfAssistLevelSpeed(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelSpeed(AssistLevelLocal);
 								break;
-							case 4:
+							case (int)Constants.BikeMode.TORQUE:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { SetValueOfAssistLevelTorque(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelTorque(AssistLevelLocal);
 								break;
-							case 2:
+							case (int)Constants.BikeMode.POWER:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { SetValueOfAssistLevelCurrent(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelCurrent(AssistLevelLocal);
 								break;
-							case 3:
+							case (int)Constants.BikeMode.NORMAL:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { SetValueOfAssistLevelNormal(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelNormal(AssistLevelLocal);
@@ -744,22 +744,22 @@ namespace EBike.ViewModels
 
 						switch (BikeServices.serviceBtoMModel.BikeMode)
 						{
-							case 1:
+							case (int)Constants.BikeMode.SPEED:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { SetValueOfAssistLevelSpeed(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelSpeed(AssistLevelLocal);
 								break;
-							case 4:
+							case (int)Constants.BikeMode.TORQUE:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_SPEED, new byte[] { SetValueOfAssistLevelTorque(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelTorque(AssistLevelLocal);
 								break;
-							case 2:
+							case (int)Constants.BikeMode.POWER:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { SetValueOfAssistLevelCurrent(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelCurrent(AssistLevelLocal);
 								break;
-							case 3:
+							case (int)Constants.BikeMode.NORMAL:
 								await SetCharacteristicMtoB((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT, new byte[] { SetValueOfAssistLevelNormal(AssistLevelLocal) });
 								if (!IsRestoring)
 									BikeSettings.AssistLevel = SetValueOfAssistLevelNormal(AssistLevelLocal);

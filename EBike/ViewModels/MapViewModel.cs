@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Acr.UserDialogs;
+using EBike.Helpers;
 using EBike.Pages;
 using Mvvmicro;
 using Plugin.BLE.Abstractions.Contracts;
@@ -85,16 +86,16 @@ namespace EBike.ViewModels
             {
                 switch (BikeServices.serviceBtoMModel.BikeMode)
                 {
-                    case 0x01:
+                    case (int)Constants.BikeMode.SPEED:
                         AssistLevelLocal = GetAssistLevelSpeed();
                         break;
-                    case 0x04:
+                    case (int)Constants.BikeMode.TORQUE:
                         AssistLevelLocal = GetAssistLevelTorque();
                         break;
-                    case 0x02:
+                    case (int)Constants.BikeMode.POWER:
                         AssistLevelLocal = GetAssistLevelCurrent();
                         break;
-                    case 0x03:
+                    case (int)Constants.BikeMode.NORMAL:
                         AssistLevelLocal = GetAssistLevelNormal();
                         break;
                 }

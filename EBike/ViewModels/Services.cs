@@ -396,7 +396,7 @@ namespace EBike.ViewModels
                                     }
                                 }
 
-                                if ((i==12) || (i==13)) {
+                                if ((i == (int)CharacteristicsBtoM.AssistLevelSpeed) || (i == (int)CharacteristicsBtoM.AssistLevelCurrent)) {
                                     if (ResetAverage != null) {
                                         ResetAverage();
                                     }
@@ -414,12 +414,12 @@ namespace EBike.ViewModels
                                 serviceBtoMModel.listBtoM[i].NeedUpdate = false;
                             }
 
-                            if ((i == 8) && (UpdateAverage30 != null))
+                            if ((i == (int)CharacteristicsBtoM.RemainingBatteryCapacity) && (UpdateAverage30 != null))
                             {
                                 UpdateAverage30();
                             }
 
-                            if ((i == 3) && (UpdateSpeed != null))
+                            if ((i == (int)CharacteristicsBtoM.Speed) && (UpdateSpeed != null))
                             {
                                 UpdateSpeed();
                             }

@@ -366,12 +366,12 @@ namespace EBike.ViewModels
                 switch (modetype)
                 {
                     case (int)EnumBikeMode.BikeModeSpeed:
-                        itempiBikeMode = 0;
-                        return 0;
+                        itempiBikeMode = (int)BikeMode.Speed;
+                        return (int)BikeMode.Speed;
 
                     case (int)EnumBikeMode.BikeModeECO:
-                        itempiBikeMode = 1;
-                        return 1;
+                        itempiBikeMode = (int)BikeMode.Eco;
+                        return (int)BikeMode.Eco;
 
                     case (int)EnumBikeMode.BikeModeLight:
                         itempiBikeMode = 0;
@@ -380,8 +380,8 @@ namespace EBike.ViewModels
                     case (int)EnumBikeMode.BikeModeStandard:
                     case (int)EnumBikeMode.BikeModeSport:
                     case (int)EnumBikeMode.BikeModeAntiTheft:
-                        itempiBikeMode = 2;
-                        return 2;
+                        itempiBikeMode = (int)BikeMode.Distance;
+                        return (int)BikeMode.Distance;
 
                     case (int)EnumBikeMode.BikeModeEcoOff:
                         itempiBikeMode = 1;
@@ -459,15 +459,15 @@ namespace EBike.ViewModels
                 {
                     switch (iBikeMode)
                     {
-                        case 0:
+                        case (int)BikeMode.Speed:
                             sbikeMode = Resources.AssistName_Speed;
                             GlobalAssitName = Resources.AssistName_Speed;
                             break;
-                        case 1:
+                        case (int)BikeMode.Eco:
                             sbikeMode = Resources.AssistName_ECO;
                             GlobalAssitName = Resources.AssistName_ECO;
                             break;
-                        case 2:
+                        case (int)BikeMode.Distance:
                             sbikeMode = Resources.AssistName_Setdistance;
                             GlobalAssitName = Resources.AssistName_Setdistance;
                             break;
@@ -493,15 +493,15 @@ namespace EBike.ViewModels
                 {
                     switch (iiBikeMode)
                     {
-                        case 0:
+                        case (int)BikeMode.Normal:
                             ssbikeMode = Resources.AssistName_Normal;
                             GlobalAssitName2 = Resources.AssistName_Normal;
                             break;
-                        case 1:
+                        case (int)BikeMode.Torque:
                             ssbikeMode = Resources.AssistName_Torque;
                             GlobalAssitName2 = Resources.AssistName_Torque;
                             break;
-                        case 2:
+                        case (int)BikeMode.Distance:
                             ssbikeMode = Resources.AssistName_Setdistance;
                             GlobalAssitName2 = Resources.AssistName_Setdistance;
                             break;
@@ -527,12 +527,12 @@ namespace EBike.ViewModels
                 switch (modetype)
                 {
                     case (int)EnumBikeMode.BikeModeLight:
-                        return 0;
+                        return (int)BikeMode.Normal;
 
                     case (int)EnumBikeMode.BikeModeSportManual:
                     case (int)EnumBikeMode.BikeModeEcoOff:
                     case (int)EnumBikeMode.BikeModeTorque:
-                        return 1;
+                        return (int)BikeMode.Torque;
                 }
                 return 0;
             }
@@ -543,19 +543,19 @@ namespace EBike.ViewModels
                 tempiiBikeMode = value;
                 switch (tempiiBikeMode)
                 {
-                    case 0:
+                    case (int)BikeMode.Normal:
                         IsSetDistance = false;
                         SetNormal(false);
                         ssbikeMode = Resources.AssistName_Normal;
                         GlobalAssitName2 = Resources.AssistName_Normal;
                         break;
-                    case 1:
+                    case (int)BikeMode.Torque:
                         IsSetDistance = false;
                         SetTorque(false);
                         ssbikeMode = Resources.AssistName_Torque;
                         GlobalAssitName2 = Resources.AssistName_Torque;
                         break;
-                    case 2:
+                    case (int)BikeMode.Distance:
                         IsSetDistance = true;
                         SetNormalSetDistance();
                         ssbikeMode = Resources.AssistName_Setdistance;
