@@ -10,7 +10,7 @@ namespace EBike.Controls
         }
 
         public static readonly BindableProperty CommandProperty =
-            BindableProperty.CreateAttached("Command", typeof(ICommand), typeof(LongPressedEffect), (object)null, BindingMode.TwoWay);
+            BindableProperty.CreateAttached("Command", typeof(ICommand), typeof(LongPressedEffect), null, BindingMode.TwoWay);
 
         public static ICommand GetCommand(BindableObject view)
         {
@@ -23,7 +23,7 @@ namespace EBike.Controls
         }
 
         public static readonly BindableProperty CommandParameterProperty =
-            BindableProperty.CreateAttached("CommandParameter", typeof(object), typeof(LongPressedEffect), (object)null, BindingMode.TwoWay);
+            BindableProperty.CreateAttached("CommandParameter", typeof(object), typeof(LongPressedEffect), null, BindingMode.TwoWay);
 
         public static object GetCommandParameter(BindableObject view)
         {

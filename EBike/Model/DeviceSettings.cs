@@ -41,10 +41,7 @@ namespace EBike.Model
         public int CheckRecord(string id)
         {
             GetListOfDevices();
-            int indx = -1;
-            indx = deviceIds.FindIndex(x => x == id);
-
-            return indx;
+            return deviceIds.FindIndex(x => x == id);
         }
 
         public void AddRecord(DeviceRecord br)

@@ -111,7 +111,7 @@ namespace EBike.Model
         {
             get
             {
-                if ((List != null) && (ValueRaw < List.Count)) return List[(int)ValueRaw];
+                if ((List != null) && (ValueRaw < List.Count)) return List[ValueRaw];
                 return "---";
             }
         }

@@ -181,7 +181,7 @@ namespace EBike.Pages
                         var last = MyMap.Polylines[0].Positions[1];
                         var bearing = CalcBearing(first, last);
                         Location point = new Location(MyMap.Polylines[0].Positions[1].Latitude, MyMap.Polylines[0].Positions[1].Longitude);
-                        await MyMap.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(new Position(MyMap.Polylines[0].Positions[1].Latitude, MyMap.Polylines[0].Positions[1].Longitude), (double)ZoomLevel, bearing, 60.0)), TimeSpan.FromSeconds(1.0));
+                        await MyMap.AnimateCamera(CameraUpdateFactory.NewCameraPosition(new CameraPosition(new Position(MyMap.Polylines[0].Positions[1].Latitude, MyMap.Polylines[0].Positions[1].Longitude), ZoomLevel, bearing, 60.0)), TimeSpan.FromSeconds(1.0));
                     }
                     catch (Exception)
                     {

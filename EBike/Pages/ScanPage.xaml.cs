@@ -30,8 +30,7 @@ namespace EBike.Pages
             var vm = BindingContext as ScanViewModel;
             if (vm != null && vm.SelectedDevice != null)
             {
-                var page = new AddDevicePage(vm.SelectedDevice);
-                await Navigation.PushAsync(page);
+                await Navigation.PushAsync(new AddDevicePage(vm.SelectedDevice));
             }
         }
 

@@ -363,8 +363,7 @@ namespace EBike.Pages
 		private async void ErrorLog_Tapped(object sender, EventArgs e)
 		{
 			(this.BindingContext as SettingsViewModel).IsFull = false;
-			HistoryPage history = new HistoryPage();
-			await Navigation.PushAsync(history);
+			await Navigation.PushAsync(new HistoryPage());
 		}
 		private async void TapLabelresettrip_Tapped(object sender, EventArgs e)
 		{

@@ -961,24 +961,18 @@ namespace EBike.ViewModels
         public async void ErrorShow()
         {
             IsFull = true;
-            EBike.Pages.HistoryPage pp = new EBike.Pages.HistoryPage();
-
-            await _navigation.PushAsync(pp);
+            await _navigation.PushAsync(new EBike.Pages.HistoryPage());
         }
 
         public Command ShowAbout => new Command(() => { AboutShow(); });
 
         public async void AboutShow()
         {
-            EBike.Pages.AboutPage pp = new EBike.Pages.AboutPage();
-
-            await _navigation.PushAsync(pp);
+            await _navigation.PushAsync(new EBike.Pages.AboutPage());
         }
         public async void SettingsShow()
         {
-            EBike.Pages.SettingsPage pp = new EBike.Pages.SettingsPage();
-
-            await _navigation.PushAsync(pp);
+            await _navigation.PushAsync(new EBike.Pages.SettingsPage());
 
         }
 
@@ -986,9 +980,7 @@ namespace EBike.ViewModels
         public async void LicenseShow()
         {
 
-            EBike.Pages.LicensePage ll = new EBike.Pages.LicensePage();
-
-            await _navigation.PushAsync(ll);
+            await _navigation.PushAsync(new EBike.Pages.LicensePage());
 
         }
         public Command OnTapNight => new Command(() =>
@@ -2099,7 +2091,7 @@ namespace EBike.ViewModels
                     return 100;
 
                 default:
-                    return (byte)(40);
+                    return 40;
             }
 
         }
@@ -2122,7 +2114,7 @@ namespace EBike.ViewModels
                     return 100;
 
                 default:
-                    return (byte)(40);
+                    return 40;
             }
 
         }
@@ -2144,7 +2136,7 @@ namespace EBike.ViewModels
                     return 100;
 
                 default:
-                    return (byte)(40);
+                    return 40;
             }
 
         }
@@ -2167,7 +2159,7 @@ namespace EBike.ViewModels
                     return 100;
 
                 default:
-                    return (byte)(40);
+                    return 40;
             }
         }
 

@@ -205,9 +205,7 @@ namespace EBike.ViewModels
         {
           if (await ConnectToKnownDeviceAsync(SelectedDeviceRec, true))
           {
-            var mainViewModel = new MainBikePage();
-
-            await _navigation.PushAsync(mainViewModel, true);
+            await _navigation.PushAsync(new MainBikePage(), true);
           }
             
         }          

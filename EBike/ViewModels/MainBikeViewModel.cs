@@ -600,14 +600,14 @@ namespace EBike.ViewModels
 
 			if (Info == 6)
 			{
-				BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round(((float)AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
+				BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round((AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
 				InfoValue = AssistLevelLocal.ToString();
 			}
 			else
 			{
 				if (IsSetDistance)
 				{
-					BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round(((float)AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
+					BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round((AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
 				}
 				else
 				{
@@ -649,7 +649,7 @@ namespace EBike.ViewModels
 				if (AssistLevelLocal < ((BikeSettings.Units) ? (61) : (99)))
 				{
 					AssistLevelLocal++;
-					BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round(((float)AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
+					BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round((AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
 				}
 				
 				InfoValue = AssistLevelLocal.ToString();
@@ -662,7 +662,7 @@ namespace EBike.ViewModels
 					if (AssistLevelLocal < ((BikeSettings.Units) ? (61) : (99)))
 					{
 						AssistLevelLocal++;
-						BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round(((float)AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
+						BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round((AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
 					}
 				}
 				else
@@ -719,7 +719,7 @@ namespace EBike.ViewModels
 				if (AssistLevelLocal > 0)
 				{
 					AssistLevelLocal--;
-					BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round(((float)AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
+					BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round((AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
 				}
 			}
 			else
@@ -729,7 +729,7 @@ namespace EBike.ViewModels
 					if (AssistLevelLocal > 0)
 					{
 						AssistLevelLocal--;
-						BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round(((float)AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
+						BikeSettings.SetDistance = ((BikeSettings.Units) ? Math.Round((AssistLevelLocal * 1.6093f), MidpointRounding.ToEven) : (AssistLevelLocal));
 					}
 				}
 				else
@@ -973,7 +973,7 @@ namespace EBike.ViewModels
                 {
 					double rangeAssistLevel = (100.0*(RemainingDistance * 0.9f)) / BikeSettings.SetDistance;
 					if(rangeAssistLevel>100)						
-						await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)100 });
+						await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { 100 });
 					else
 						await SetCharacteristicMtoB(((int)BTOM_KEYS_DATA.ASSISTLEVEL_CURRENT), new byte[] { (byte)rangeAssistLevel });
 
@@ -1587,9 +1587,7 @@ namespace EBike.ViewModels
 		//Setting callback
 		public async void SettingsBike(Object param)
 		{
-			var page = new SettingsPage();
-
-			await _navigation.PushAsync(page); // _navigation - reference to the current NavigationController
+			await _navigation.PushAsync(new SettingsPage()); // _navigation - reference to the current NavigationController
 			locktap = false;
 		}
 
@@ -1598,9 +1596,7 @@ namespace EBike.ViewModels
 		//Setting callback
 		public async void SettingsMap(Object param)
 		{
-			var page = new MapPage();
-
-			await _navigation.PushAsync(page); // _navigation - reference to the current NavigationController
+			await _navigation.PushAsync(new MapPage()); // _navigation - reference to the current NavigationController
 			locktap = false;
 		}
 

@@ -36,8 +36,7 @@ namespace EBike.ViewModels
 
         public async void SettingsBike(object param)
         {
-            var newPage = new MainBikePage();
-            await _navigation.PushAsync(newPage);
+            await _navigation.PushAsync(new MainBikePage());
             locktap = false;
         }
 
@@ -45,8 +44,7 @@ namespace EBike.ViewModels
 
         public async void SettingsShow(object param)
         {
-            var newPage = new SettingsPage();
-            await _navigation.PushAsync(newPage);
+            await _navigation.PushAsync(new SettingsPage());
             locktap = false;
         }
 

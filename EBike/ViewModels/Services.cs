@@ -66,10 +66,8 @@ namespace EBike.ViewModels
         {
             try
             {
-                var services = await _device.GetServiceAsync(Guid.Parse(GUID_BtoM));
-                ServiceBtoM = services;
-                services = await _device.GetServiceAsync(Guid.Parse(GUID_MtoB));
-                ServiceMtoB = services;
+                ServiceBtoM = await _device.GetServiceAsync(Guid.Parse(GUID_BtoM));
+                ServiceMtoB = await _device.GetServiceAsync(Guid.Parse(GUID_MtoB));
             }
             catch (Exception e)
             {
@@ -84,11 +82,9 @@ namespace EBike.ViewModels
             try
             {
 
-                var readonlyList = await ServiceBtoM.GetCharacteristicsAsync();
-                Characteristics_BtoM = new List<ICharacteristic>(readonlyList);
+                Characteristics_BtoM = new List<ICharacteristic>(await ServiceBtoM.GetCharacteristicsAsync());
 
-                readonlyList = await ServiceMtoB.GetCharacteristicsAsync();
-                Characteristics_MtoB = new List<ICharacteristic>(readonlyList);
+                Characteristics_MtoB = new List<ICharacteristic>(await ServiceMtoB.GetCharacteristicsAsync());
 
             }
             catch (Exception e)
@@ -170,8 +166,7 @@ namespace EBike.ViewModels
                     index = Characteristics_BtoM.ToList().FindIndex(x => x.Id.Equals(serviceBtoMModel.listBtoM[i].UUID));
                     if (index == -1) return false;
 
-                    var s = await Characteristics_BtoM[index].ReadAsync(ct.Token);
-                    serviceBtoMModel.listBtoM[i].Value = s;
+                    serviceBtoMModel.listBtoM[i].Value = await Characteristics_BtoM[index].ReadAsync(ct.Token);
                 }
 
                 catch (InvalidOperationException e)
@@ -223,8 +218,7 @@ namespace EBike.ViewModels
                     index = Characteristics_BtoM.ToList().FindIndex(x => x.Id.Equals(serviceBtoMModel.listBtoM[i].UUID));
                     if (index == -1) return false;
 
-                    var s = await Characteristics_BtoM[index].ReadAsync(ct.Token);
-                    serviceBtoMModel.listBtoM[i].Value = s;
+                    serviceBtoMModel.listBtoM[i].Value = await Characteristics_BtoM[index].ReadAsync(ct.Token);
                 }
                 catch (InvalidOperationException e)
                 {

@@ -68,7 +68,7 @@ namespace EBike.ViewModels
         {
             get
             {
-                return (float)Brightness / 255.0f;
+                return Brightness / 255.0f;
             }
             set
             {
@@ -241,8 +241,7 @@ namespace EBike.ViewModels
         }
         public async void SettingsBike(object param)
         {
-            var page = new MainBikePage();
-            await _navigation.PushAsync(page);
+            await _navigation.PushAsync(new MainBikePage());
             locktap = false;
         }
         public Mvvmicro.RelayCommand<object> MapCommand
@@ -254,8 +253,7 @@ namespace EBike.ViewModels
         }
         public async void SettingsMap(object param)
         {
-            var page = new MapPage(); 
-            await _navigation.PushAsync(page);
+            await _navigation.PushAsync(new MapPage());
             locktap = false;
         }
 
@@ -362,8 +360,7 @@ namespace EBike.ViewModels
         {
             get
             {
-                var modetype = BikeModeType;
-                switch (modetype)
+                switch (BikeModeType)
                 {
                     case (int)EnumBikeMode.BikeModeSpeed:
                         itempiBikeMode = (int)BikeMode.Speed;
@@ -523,8 +520,7 @@ namespace EBike.ViewModels
         {
             get
             {
-                var modetype = BikeModeType;
-                switch (modetype)
+                switch (BikeModeType)
                 {
                     case (int)EnumBikeMode.BikeModeLight:
                         return (int)BikeMode.Normal;
@@ -579,8 +575,7 @@ namespace EBike.ViewModels
                 }
                 else
                 {
-                    float tempm = (float)tempspeed * 0.6213712f;
-                    return String.Format("{0:F1}", tempm);
+                    return String.Format("{0:F1}", tempspeed * 0.6213712f);
                 }
             }
         }
@@ -602,8 +597,7 @@ namespace EBike.ViewModels
                 }
                 else
                 {
-                    float tempm = (float)wheelSpeedKmh * 0.6213712f;
-                     return String.Format("{0:F1}", tempm);
+                    return String.Format("{0:F1}", wheelSpeedKmh * 0.6213712f);
                 }
             }
         }
@@ -825,9 +819,7 @@ namespace EBike.ViewModels
         {
             get
             {
-                var err = BikeServices.serviceBtoMModel.LastErrorCode;
-                var tempstr = EBike.Helpers.cLastErrorCode.SLastErrorCodeResources[err];
-                return Resources.ResourceManager.GetString(tempstr);
+                return Resources.ResourceManager.GetString(EBike.Helpers.cLastErrorCode.SLastErrorCodeResources[BikeServices.serviceBtoMModel.LastErrorCode]);
             }
         }
         public int LastErrorCode
@@ -885,9 +877,7 @@ namespace EBike.ViewModels
         {
             get
             {
-                var err = BikeServices.serviceBtoMModel.ErrorCode;
-                var tempstr = EBike.Helpers.cLastErrorCode.SLastErrorCodeResources[err];
-                return Resources.ResourceManager.GetString(tempstr);
+                return Resources.ResourceManager.GetString(EBike.Helpers.cLastErrorCode.SLastErrorCodeResources[BikeServices.serviceBtoMModel.ErrorCode]);
             }
         }
         public int cErrorCode
@@ -895,8 +885,7 @@ namespace EBike.ViewModels
             get
             {
                 var tempint = BikeServices.serviceBtoMModel.ControllerStatus;
-                var err = BikeServices.serviceBtoMModel.ErrorCode;
-                return err;
+                return BikeServices.serviceBtoMModel.ErrorCode;
             }
         }
 
